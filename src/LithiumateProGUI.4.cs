@@ -497,7 +497,7 @@ namespace Fenreza
                     case CommToBmsState.GetVars:
                         // The next state is picked before the reply is checked. A graph request is
                         // made only when the cell count is known and a graph parameter is chosen.
-                        if (noOfSeriesCells != 0 & graphParameter <= GraphParameter.RESISTANCE) 
+                        if (noOfSeriesCells != 0 & graphParameter <= GraphParameter.CellResGraph) 
                             commToBmsState = CommToBmsState.GetGraphData;
 
                         // When this flag is set by the unit, the settings are read again instead
@@ -836,7 +836,7 @@ namespace Fenreza
                     break;
 
                 case CommToBmsState.GetGraphData:
-                    if (graphParameter <= GraphParameter.RESISTANCE)
+                    if (graphParameter <= GraphParameter.CellResGraph)
                     {
                         bmsTxSucceeded = TxCharToComPort(GetGraphDataChars[graphParameter]);
                     }

@@ -106,10 +106,6 @@ namespace Fenreza {
             "EEPROM stack overflow",
             "Loss of CAN from HVFE"   } ;
 
-        private enum CommToBmsState {
-            GetConst, NoCommPort, GetVari, GetConfig, PortNotOpen, GetDisplay, SetConfig, GoBms,
-            DownloadStandby, StartDirFileLoad, WaitDirFileLoad, DoFlashBlockTransfer, WaitBlockRx, WaitVerify, Rebooting,
-            NoNewCommState };
         private CommToBmsState commToBmsState = CommToBmsState.GetConst;
         private CommToBmsState nextCommToBmsState = CommToBmsState.NoNewCommState;
 
@@ -340,7 +336,7 @@ namespace Fenreza {
             // turns an empty PortName into NoneStr, but this check has already used the value it
             // had before that.
             commToBmsState = ((savedSettings.PortName == NoneStr) ? 
-                CommToBmsState.NoCommPort : CommToBmsState.PortNotOpen);
+                CommToBmsState.ScanForBms : CommToBmsState.BmsDisconnected);
 
             // DataReceived is raised on a worker thread, not the UI thread.
             serialComPort.DataReceived += new SerialDataReceivedEventHandler(RxDataFromCommPort);

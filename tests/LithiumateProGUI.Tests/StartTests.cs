@@ -1,0 +1,31 @@
+using System.Windows.Forms;
+using Xunit;
+
+namespace LithiumateProGUI.Tests {
+    public class StartTests {
+        [Fact]
+        public void FormOpensWithItsTabsAndRestoresSavedPreferences() {
+            FormHarness.Run(form => {
+                var main = form.Get<TabControl>("tabCtrlMain");
+                Assert.Equal(new[] { "TabMonitor", "TabConfigure", "tabTest" },
+                             new[] { main.TabPages[0].Name, main.TabPages[1].Name, main.TabPages[2].Name });
+                form.Get<ToolStripMenuItem>("showPeakValuesMenuItem").Checked = true;
+                // As a person picks it: the menu opens, then the item is clicked.
+                form.Show();
+                form.Get<ToolStripMenuItem>("viewMenu").ShowDropDown();
+                form.Get<ToolStripMenuItem>("tripMeterMenuItem").ShowDropDown();
+                form.Get<ToolStripMenuItem>("trip50kWhMenuItem").PerformClick();
+                form.Call("SaveAppPreferences");
+            });
+            try {
+                FormHarness.Run(form => {
+                    Assert.True(form.Get<ToolStripMenuItem>("showPeakValuesMenuItem").Checked);
+                    Assert.True(form.Get<ToolStripMenuItem>("trip50kWhMenuItem").Checked);
+                    Assert.False(form.Get<ToolStripMenuItem>("trip10kWhMenuItem").Checked);
+                });
+            } finally {
+                Fenreza.Properties.Settings.Default.Reset();
+            }
+        }
+    }
+}
