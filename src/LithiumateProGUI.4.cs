@@ -292,9 +292,8 @@ namespace Fenreza
             {
                 case CommToBmsState.CheckIfBMS:
                 case CommToBmsState.BmsOff:
-                    // The home reply has to appear after the start of the buffer. A match at index
-                    // 0 is not taken.
-                    if (rxBuffer.IndexOf(HomeResponse) > 0)
+                    // The home reply may stand anywhere in the buffer, its start included.
+                    if (rxBuffer.IndexOf(HomeResponse) >= 0)
                     {
                         savedSettings.PortName = serialComPort.PortName;
                         commToBmsState = CommToBmsState.GetConst;

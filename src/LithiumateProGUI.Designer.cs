@@ -312,7 +312,7 @@ namespace Fenreza {
             Caption(MeterTab, "Fault", 560, 410, 90);
             faultPixBox = Place(MeterTab, new PictureBox(), "faultPixBox", 560, 430, 64, 64, null);
             faultPixBox.BorderStyle = BorderStyle.FixedSingle;
-            Caption(StatusTab, "SOC", 10, 12, 70);
+            Caption(StatusTab, "SOC", 10, 12, 46);
             pnlSocMeter = Place(StatusTab, new Panel(), "pnlSocMeter", 10, 30, 30, 220, null);
             pnlSocMeter.BorderStyle = BorderStyle.FixedSingle;
             pnlSocMeter.BackColor = Color.White;
@@ -321,7 +321,7 @@ namespace Fenreza {
             Caption(StatusTab, "SOC %", 10, 260, 40);
             socBox = Place(StatusTab, new TextBox(), "socBox", 10, 278, 40, 20, null);
             socBox.ReadOnly = true;
-            Caption(StatusTab, "Pack V", 90, 12, 70);
+            Caption(StatusTab, "Pack V", 90, 12, 46);
             pnlPackVtgMeter = Place(StatusTab, new Panel(), "pnlPackVtgMeter", 90, 30, 30, 220, null);
             pnlPackVtgMeter.BorderStyle = BorderStyle.FixedSingle;
             pnlPackVtgMeter.BackColor = Color.White;
@@ -352,7 +352,7 @@ namespace Fenreza {
             Caption(StatusTab, "Pack V", 80, 260, 50);
             packVtgBox = Place(StatusTab, new TextBox(), "packVtgBox", 80, 278, 50, 20, null);
             packVtgBox.ReadOnly = true;
-            Caption(StatusTab, "Current", 170, 12, 70);
+            Caption(StatusTab, "Current", 170, 12, 46);
             pnlCurrMeter = Place(StatusTab, new Panel(), "pnlCurrMeter", 170, 30, 30, 220, null);
             pnlCurrMeter.BorderStyle = BorderStyle.FixedSingle;
             pnlCurrMeter.BackColor = Color.White;
@@ -393,10 +393,10 @@ namespace Fenreza {
             Caption(StatusTab, "Current A", 160, 260, 60);
             packCurrBox = Place(StatusTab, new TextBox(), "packCurrBox", 160, 278, 50, 20, null);
             packCurrBox.ReadOnly = true;
-            Caption(StatusTab, "Power kW", 220, 260, 60);
-            packPowerBox = Place(StatusTab, new TextBox(), "packPowerBox", 220, 278, 50, 20, null);
+            Caption(StatusTab, "Power kW", 160, 304, 60);
+            packPowerBox = Place(StatusTab, new TextBox(), "packPowerBox", 160, 322, 50, 20, null);
             packPowerBox.ReadOnly = true;
-            Caption(StatusTab, "Cell V (min avg max)", 300, 12, 100);
+            Caption(StatusTab, "Cell V", 300, 12, 76);
             pnlCellVtgMeter = Place(StatusTab, new Panel(), "pnlCellVtgMeter", 300, 30, 60, 220, null);
             pnlCellVtgMeter.BorderStyle = BorderStyle.FixedSingle;
             pnlCellVtgMeter.BackColor = Color.White;
@@ -414,7 +414,7 @@ namespace Fenreza {
             pnlVcellLowLine.BackColor = Color.Orange;
             pnlVcellMinLine = Place(pnlCellVtgMeter, new Panel(), "pnlVcellMinLine", 0, 0, 60, 1, null);
             pnlVcellMinLine.BackColor = Color.Red;
-            Caption(StatusTab, "Cell mOhm", 380, 12, 100);
+            Caption(StatusTab, "Cell mOhm", 380, 12, 76);
             pnlCellResMeter = Place(StatusTab, new Panel(), "pnlCellResMeter", 380, 30, 60, 220, null);
             pnlCellResMeter.BorderStyle = BorderStyle.FixedSingle;
             pnlCellResMeter.BackColor = Color.White;
@@ -424,7 +424,7 @@ namespace Fenreza {
             pnlAvgCellResBar.BackColor = Color.LightGreen;
             pnlMaxCellResBar = Place(pnlCellResMeter, new Panel(), "pnlMaxCellResBar", 40, 220, 16, 440, null);
             pnlMaxCellResBar.BackColor = Color.LightGreen;
-            Caption(StatusTab, "Temperature C", 460, 12, 100);
+            Caption(StatusTab, "Temp C", 460, 12, 76);
             pnlTempMeter = Place(StatusTab, new Panel(), "pnlTempMeter", 460, 30, 60, 220, null);
             pnlTempMeter.BorderStyle = BorderStyle.FixedSingle;
             pnlTempMeter.BackColor = Color.White;
