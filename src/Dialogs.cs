@@ -13,17 +13,17 @@ namespace Fenreza {
 
         public PasswordDialog(bool isSetting) {
             Text = isSetting ? "New password" : "Password";
-            BuildDialog(this, isSetting ? "Enter a new password (0 to 65535):" : "Enter the password:", passWordBox);
+            Button okBtn = BuildDialog(this, isSetting ? "Enter a new password (0 to 65535):" : "Enter the password:", passWordBox);
             passWordBox.UseSystemPasswordChar = !isSetting;
-            FormClosing += delegate {
-                if (DialogResult != DialogResult.OK || !int.TryParse(passWordBox.Text, out passWord)) passWord = -1;
+            okBtn.Click += delegate {
+                if (!int.TryParse(passWordBox.Text, out passWord)) passWord = -1;
             };
         }
 
         /// <summary>
         /// Lays out a prompt, an entry box and OK / Cancel buttons.
         /// </summary>
-        internal static void BuildDialog(Form dialog, string prompt, TextBox entryBox) {
+        internal static Button BuildDialog(Form dialog, string prompt, TextBox entryBox) {
             dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
             dialog.StartPosition = FormStartPosition.CenterParent;
             dialog.MinimizeBox = false;
@@ -45,6 +45,7 @@ namespace Fenreza {
             dialog.Controls.AddRange(new Control[] { promptLbl, entryBox, okBtn, cancelBtn });
             dialog.AcceptButton = okBtn;
             dialog.CancelButton = cancelBtn;
+            return okBtn;
         }
     }
 

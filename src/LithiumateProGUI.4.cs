@@ -894,7 +894,7 @@ namespace Fenreza
                     if (isSetStngsMode)
                     {
                         noOfCellsInSeriesBox.Text = "0";
-                        for (int i = 0; i < 8; i++) GetTextBox("tbBankCells" + i.ToString() + "Box").Text = "0";
+                        for (int i = 0; i < 16; i++) GetTextBox("tbBankCells" + i.ToString() + "Box").Text = "0";
                         GetConfigFromForm();
                         bmsTxSucceeded = TxBuffToComPort('S', configurationBuffer);
                     }

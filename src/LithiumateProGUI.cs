@@ -564,18 +564,17 @@ namespace Fenreza {
 
         // position in bytes, not chars!
         private void StuffDataInt(ref string buffStr, int intVal, string dataPosition, int noOfChars) {
-            // Math.Min caps the value, and the Substring below keeps only the low 2*noOfChars hex
-            // digits. With one byte, an input of 256 becomes "100" and is stored as "00". A
-            // negative value prints as eight hex digits, and its low byte is what remains, so -1
-            // is written as "FF".
-            int maxVal = (noOfChars == 1) ? 256 : 65635;
+            // Math.Min caps the value at the largest the bytes hold (255 or 65535), and the
+            // Substring below keeps only the low 2*noOfChars hex digits. A negative value prints
+            // as eight hex digits, and its low byte is what remains, so -1 is written as "FF".
+            int maxVal = (noOfChars == 1) ? 255 : 65535;
             string formattedHex = String.Format("{0:X}", Math.Min(intVal, maxVal)).PadLeft(2 * noOfChars, '0');
             formattedHex = formattedHex.Substring(formattedHex.Length - 2 * noOfChars, 2 * noOfChars);
             StuffDataHexStr(ref buffStr, formattedHex, dataPosition, noOfChars);
         }
 
         private void StuffDataIntInt(ref string buffStr, int intVal, int dataPosition, int noOfChars) {
-            int maxVal = (noOfChars == 1) ? 256 : 65635;
+            int maxVal = (noOfChars == 1) ? 255 : 65535;
             string formattedHex = String.Format("{0:X}", Math.Min(intVal, maxVal)).PadLeft(2 * noOfChars, '0');
             formattedHex = formattedHex.Substring(formattedHex.Length - 2 * noOfChars, 2 * noOfChars);
             StuffDataHexStrInt(ref buffStr, formattedHex, dataPosition, noOfChars);

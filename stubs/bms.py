@@ -25,21 +25,27 @@ class Bms:
     def __init__(self, path):
         self.path = path
         self.mtime = None
+        self.file = {}
         self.data = {}
         self.upgrade_blocks = 0
         self.good_blocks = 0
 
+    def read_file(self):
+        lines = (line.strip() for line in open(self.path))
+        return dict((key.strip(), value.strip()) for key, value in
+                    (line.split("=", 1) for line in lines if "=" in line and not line.startswith("#")))
+
     def load(self):
-        """Reads the data file again when it changed since the last read."""
+        """Reads the data file again when it changed since the last read, and takes the lines
+        that changed; what the program wrote elsewhere stays."""
         mtime = os.stat(self.path).st_mtime
         if mtime == self.mtime:
             return
         self.mtime = mtime
-        for line in open(self.path):
-            line = line.strip()
-            if line and not line.startswith("#") and "=" in line:
-                key, value = line.split("=", 1)
-                self.data[key.strip()] = bytearray.fromhex(value.strip())
+        for key, value in self.read_file().items():
+            if self.file.get(key) != value:
+                self.data[key] = bytearray.fromhex(value)
+        self.file = self.read_file()
 
     def monitored_cell(self):
         """Fills the monitored cell's readings from the graph data of the cell the program chose."""
@@ -68,7 +74,8 @@ class Bms:
         elif command == "S" and variables[0x20] & 1:
             self.data["settings"][0:len(payload)] = payload
         elif command == "X" and payload[0] == 0xFF:
-            self.mtime = None                    # power up again with the file's values
+            # Powers up again: the measurements start from the file, the settings stay.
+            self.data["variables"] = bytearray.fromhex(self.file["variables"])
         elif command == "X":
             variables[0:len(payload)] = payload
         elif command == "U":

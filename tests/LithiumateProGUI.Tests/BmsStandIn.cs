@@ -71,6 +71,12 @@ namespace LithiumateProGUI.Tests {
         public void Poll(Fenreza.LithiumateProGUI form) {
             TextBox sent = form.Get<TextBox>("txToBmsTextArea");
             int before = sent.Text.Length;
+            // A state a handler asked for is taken first, as BmsTxTimerTick takes it.
+            string next = form.Get<object>("nextCommToBmsState").ToString();
+            if (next != "NoNewCommState") {
+                SetState(form, next);
+                form.Set("nextCommToBmsState", Enum.Parse(form.Get<object>("nextCommToBmsState").GetType(), "NoNewCommState"));
+            }
             Assert(form.Call("BmsTx"));
             string answer = Send(sent.Text.Substring(before));
             if (answer.Length > 0) form.Call("RxDataFromCommPort", answer);

@@ -2,7 +2,10 @@ using System;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
-using Fenreza;
+
+
+// One form at a time: the tests share the user settings and Mono's windowing.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LithiumateProGUI.Tests {
     /// <summary>
@@ -16,7 +19,14 @@ namespace LithiumateProGUI.Tests {
             Exception failure = null;
             Thread thread = new Thread(() => {
                 try {
-                    using (var form = new Fenreza.LithiumateProGUI()) test(form);
+                    using (var form = new Fenreza.LithiumateProGUI()) {
+                        // The test makes the polls itself, also while a dialog of its is open.
+                        foreach (FieldInfo field in form.GetType().GetFields(Any))
+                            if (field.FieldType == typeof(System.Windows.Forms.Timer))
+                                ((System.Windows.Forms.Timer)field.GetValue(form)).Enabled = false;
+                        form.Show();
+                        test(form);
+                    }
                 } catch (Exception e) { failure = e; }
             });
             thread.SetApartmentState(ApartmentState.STA);
@@ -48,5 +58,53 @@ namespace LithiumateProGUI.Tests {
             }
             throw new MissingMethodException(name);
         }
+    }
+}
+
+namespace LithiumateProGUI.Tests {
+    using System.Collections.Generic;
+    using System.Windows.Forms;
+
+    /// <summary>
+    /// Answers the modal dialogs a handler opens, in order, as a person would: each answer gets
+    /// the dialog and clicks or closes it. The text of each message box is kept.
+    /// </summary>
+    sealed class DialogAnswers : IDisposable {
+        readonly Queue<Action<Form>> answers;
+        readonly Timer timer = new Timer { Interval = 50 };
+        public readonly List<string> Seen = new List<string>();
+
+        public DialogAnswers(params Action<Form>[] answerList) {
+            answers = new Queue<Action<Form>>(answerList);
+            timer.Tick += delegate {
+                foreach (Form dialog in Application.OpenForms) {
+                    if (!dialog.Modal || !dialog.Visible || answers.Count == 0) continue;
+                    var field = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                    Seen.Add(field != null ? (string)field.GetValue(dialog) : dialog.Text);
+                    answers.Dequeue()(dialog);
+                    break;
+                }
+            };
+            timer.Start();
+        }
+
+        public static void Close(Form dialog) { dialog.Close(); }
+
+        public static Action<Form> Enter(string text) {
+            return dialog => {
+                dialog.Controls.Find("entryBox", true)[0].Text = text;
+                ((Button)dialog.AcceptButton).PerformClick();
+            };
+        }
+
+        /// <summary>Clicks the dialog's button that shows this text, as on a file dialog.</summary>
+        public static Action<Form> Click(string buttonText) {
+            return dialog => {
+                foreach (Control control in dialog.Controls)
+                    if (control is Button && control.Text == buttonText) ((Button)control).PerformClick();
+            };
+        }
+
+        public void Dispose() { timer.Dispose(); }
     }
 }
