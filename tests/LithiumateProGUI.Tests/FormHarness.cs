@@ -43,6 +43,7 @@ namespace LithiumateProGUI.Tests {
             obj.GetType().GetField(name, Any).SetValue(obj, value);
         }
 
+        /// <summary>Calls a method by name; a ref argument's new value is left in args.</summary>
         public static object Call(this object obj, string name, params object[] args) {
             foreach (MethodInfo m in obj.GetType().GetMethods(Any)) {
                 if (m.Name != name || m.GetParameters().Length != args.Length) continue;
