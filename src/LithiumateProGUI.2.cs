@@ -228,9 +228,9 @@ namespace Fenreza
             // Unparsable text counts as 0.
             chargerVmaxBox.Text = (fltValue * noOfSeriesCells).ToString();
 
-            // The 0B byte is a fraction of 256 applied to chgPeakCurr2. Example: 128 of 256 with
-            // 200 gives 100.
-            int IMaxChg = chgPeakCurr2 * ParseDataInt(variablesBuffer, "0B", 1) / 256;
+            // The 0B byte is a fraction of 255 applied to chgPeakCurr2, as everywhere else it is
+            // read. Example: 255 with 300 gives 300, and 128 with 200 gives 100.
+            int IMaxChg = chgPeakCurr2 * ParseDataInt(variablesBuffer, "0B", 1) / 255;
             chargerImaxBox.Text = IMaxChg.ToString();
 
 
@@ -482,7 +482,7 @@ namespace Fenreza
             int cellTempMaxLine = tempTipDivisor < 0 ? chgTempMax : dchTempMax;
             int cellTempHighLine = tempTipDivisor < 0 ? chgTempHigh : dchTempHigh;
             int cellLowLine = tempTipDivisor < 0 ? chgTempLow : dchTempLow;
-            int cellMinLine = tempTipDivisor < 0 ? dchTempMin : dchTempMin; ;
+            int cellMinLine = tempTipDivisor < 0 ? chgTempMin : dchTempMin;
 
             // The temperature meter spans 120 degrees down from TempMeterMax.
             pnlTempMaxLine.Top = pnlTempMeter.Height * (TempMeterMax - cellTempMaxLine) / 120;
@@ -907,11 +907,12 @@ namespace Fenreza
 
             string monitoredCellData = "";
             // Capture data keeps every field tab-separated, even no-reading ones. The label text
-            // drops fields that show "255" or "127".
+            // drops fields whose raw reading is the no-reading value: 255, or 127 for the
+            // temperature.
             monitCellCaptureData = "";
             string string_rev225 = FormatIntCellVoltage(ParseDataInt(variablesBuffer, "67", 1));
             monitCellCaptureData += string_rev225 + '\t';
-            if(string_rev225 != "255") monitoredCellData += string_rev225 + "V ";
+            if (ParseDataInt(variablesBuffer, "67", 1) != 255) monitoredCellData += string_rev225 + "V ";
 
             string tempStr = temperCellsMenuItem.Checked ? "68" : "69";
             string_rev225 = ParseDataTempStr(variablesBuffer, tempStr);
@@ -920,7 +921,7 @@ namespace Fenreza
 
             string_rev225 = ScaleConvertFormatIntToStr(ParseDataInt(variablesBuffer, "6A", 1), 1);
             monitCellCaptureData += string_rev225 + '\t';
-            if (string_rev225 != "255") monitoredCellData += string_rev225 + "mŒ© ";
+            if (ParseDataInt(variablesBuffer, "6A", 1) != 255) monitoredCellData += string_rev225 + "mŒ© ";
             monitCellDataLbl.Text = monitoredCellData;
 
             int cellBalFlag = ParseDataInt(variablesBuffer, "6B", 1);

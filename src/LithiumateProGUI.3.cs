@@ -39,21 +39,20 @@ namespace Fenreza
             switch (graphParameter)
             {
                 case GraphParameter.PckVtgGraph:
-                    graphBar.Top = socMeterBarPnl.Top;
-                    graphBar.Height = socMeterBarPnl.Height;
+                    graphBar.Top = pckVtgMeterBarPnl.Top;
+                    graphBar.Height = pckVtgMeterBarPnl.Height;
                     break;
                 case GraphParameter.PckCurGraph:
                     graphBar.Top = pckCurMeterBarPnl.Top;
                     graphBar.Height = pckCurMeterBarPnl.Height;
                     break;
                 case GraphParameter.SocGraph:
-                    graphBar.Top = pckVtgMeterBarPnl.Top;
-                    graphBar.Height = pckVtgMeterBarPnl.Height;
+                    graphBar.Top = socMeterBarPnl.Top;
+                    graphBar.Height = socMeterBarPnl.Height;
                     break;
             }
 
             graphBar.Width = histogramPnl.Width;
-            graphBar.Top = pckCurMeterBarPnl.Top;
 
             // Bar 0 is positioned to the chosen meter above; every other bar is moved to the panel
             // height.

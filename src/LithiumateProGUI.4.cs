@@ -510,6 +510,12 @@ namespace Fenreza
                                 commStatusLbl.Text = 'x'.ToString();
                                 variablesBuffer = theMsg;
                                 UpdateTabsFromVars();
+                                // The pack graphs have no graph data of their own: their bar
+                                // follows the meter it shows.
+                                if (graphParameter > GraphParameter.CellResGraph) {
+                                    UpdNoOfHistogBars(1);
+                                    GraphPackParam();
+                                }
                                 variablesTextArea.Text = variablesBuffer;
                             }
                             else

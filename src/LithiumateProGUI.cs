@@ -237,12 +237,12 @@ namespace Fenreza {
         private string peakMinCellVtgNo = "";
         private string peakMaxCellVtgNo = "";
         private int peakMinTemper = 255;
-        private int peakMaxTemper = 0;
+        private int peakMaxTemper = -127;
         private string peakMinTemperNo = "";
         private string peakMaxTemperNo = "";
         private int peakMaxDchCurr = 0;
         private int peakMinPackVtg = 999;
-        private int peakMinSOC = 0;
+        private int peakMinSOC = 100;
 
         //--------------------------
         //  misc variables
@@ -476,9 +476,9 @@ namespace Fenreza {
         //  position in bytes
         private int ParseDataCurInt(string buffStr, string dataPosition) {
             int theData = ParseDataInt(buffStr, dataPosition, 2);
-            // Only values strictly above 32768 are made negative, so a raw 0x8000 stays at +32768.
-            // ParseDataSignValueStr uses 32767 as its threshold instead.
-            if (theData > 32768) {
+            // Values above 32767 are made negative, as in ParseDataSignValueStr, so a raw 0x8000
+            // is -32768.
+            if (theData > 32767) {
                 theData -= 65536;
             };
             return theData;

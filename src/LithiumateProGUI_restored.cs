@@ -166,7 +166,7 @@ namespace Fenreza
                                 int maxTemp = chgCurr < 0 ? chgTempMax : dchTempMax;
                                 int highTemp = chgCurr < 0 ? chgTempHigh : dchTempHigh;
                                 int lowTemp = chgCurr < 0 ? chgTempLow : dchTempLow;
-                                int minTemp = chgCurr < 0 ? dchTempMin : dchTempMin;
+                                int minTemp = chgCurr < 0 ? chgTempMin : dchTempMin;
                                 int degC = cellVal - NoOfUpgradeBytes;
                                 bar.BackColor = degC > maxTemp | degC < minTemp ? FaultBackColor : degC > highTemp | degC < lowTemp ? WarningBackColor : OkBackColor;
                                 break;
@@ -219,7 +219,7 @@ namespace Fenreza
                             int maxTemp = chgCurr < 0 ? chgTempMax : dchTempMax;
                             int highTemp = chgCurr < 0 ? chgTempHigh : dchTempHigh;
                             int lowTemp = chgCurr < 0 ? chgTempLow : dchTempLow;
-                            int minTemp = chgCurr < 0 ? dchTempMin : dchTempMin;
+                            int minTemp = chgCurr < 0 ? chgTempMin : dchTempMin;
                             int degC = cellVal - NoOfUpgradeBytes;
                             bar.BackColor = degC > maxTemp | degC < minTemp ? FaultBackColor : degC > highTemp | degC < lowTemp ? WarningBackColor : OkBackColor;
                             break;
