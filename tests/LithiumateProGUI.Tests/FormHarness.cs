@@ -35,6 +35,12 @@ namespace LithiumateProGUI.Tests {
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
+        /// <summary>Opens each menu on the path and clicks its last item, as a person does.</summary>
+        public static void ClickMenu(Fenreza.LithiumateProGUI form, params string[] path) {
+            for (int i = 0; i < path.Length - 1; i++) form.Get<System.Windows.Forms.ToolStripMenuItem>(path[i]).ShowDropDown();
+            form.Get<System.Windows.Forms.ToolStripMenuItem>(path[path.Length - 1]).PerformClick();
+        }
+
         public static T Get<T>(this object obj, string name) {
             return (T)obj.GetType().GetField(name, Any).GetValue(obj);
         }

@@ -10,11 +10,7 @@ namespace LithiumateProGUI.Tests {
                 Assert.Equal(new[] { "TabMonitor", "TabConfigure", "tabTest" },
                              new[] { main.TabPages[0].Name, main.TabPages[1].Name, main.TabPages[2].Name });
                 form.Get<ToolStripMenuItem>("showPeakValuesMenuItem").Checked = true;
-                // As a person picks it: the menu opens, then the item is clicked.
-                form.Show();
-                form.Get<ToolStripMenuItem>("viewMenu").ShowDropDown();
-                form.Get<ToolStripMenuItem>("tripMeterMenuItem").ShowDropDown();
-                form.Get<ToolStripMenuItem>("trip50kWhMenuItem").PerformClick();
+                FormHarness.ClickMenu(form, "viewMenu", "tripMeterMenuItem", "trip50kWhMenuItem");
                 form.Call("SaveAppPreferences");
             });
             try {
