@@ -64,13 +64,16 @@ namespace LithiumateProGUI.Tests {
             return lines;
         }
 
-        static void Upgrade(Fenreza.LithiumateProGUI form, string[] hexLines, params Action<Form>[] answers) {
+        /// <summary>Picks an upgrade file from the BMS menu; returns the texts of the dialogs seen.</summary>
+        static System.Collections.Generic.List<string> Upgrade(Fenreza.LithiumateProGUI form, string[] hexLines, params Action<Form>[] answers) {
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".hex");
             File.WriteAllLines(file, hexLines);
             try {
                 form.Get<OpenFileDialog>("openUpgrFileDialog").FileName = file;
-                using (new DialogAnswers(new[] { DialogAnswers.Click("Open") }.Concat(answers).ToArray()))
+                using (var dialogs = new DialogAnswers(new[] { DialogAnswers.Click("Open") }.Concat(answers).ToArray())) {
                     form.Call("UpgradeSoftwareMenuClick", null, EventArgs.Empty);
+                    return dialogs.Seen;
+                }
             } finally { File.Delete(file); }
         }
 
@@ -106,21 +109,10 @@ namespace LithiumateProGUI.Tests {
                 string[] hexLines = HexFile(3);
                 hexLines[line] = position == 0 ? hexLines[line].Substring(2)
                                                : hexLines[line].Substring(0, position - 1) + "1" + hexLines[line].Substring(position);
-                var answers = new DialogAnswers(DialogAnswers.Click("Open"), DialogAnswers.Close);
-                using (answers) {
-                    form.Get<OpenFileDialog>("openUpgrFileDialog").FileName = WriteTemp(hexLines);
-                    form.Call("UpgradeSoftwareMenuClick", null, EventArgs.Empty);
-                }
-                Assert.EndsWith(reason, answers.Seen[1]);
+                Assert.EndsWith(reason, Upgrade(form, hexLines, DialogAnswers.Close)[1]);
                 Assert.Equal("NoNewCommState", form.Get<object>("nextCommToBmsState").ToString());
                 Assert.NotEqual("UpgradePgmPrep", BmsStandIn.State(form));
             });
-        }
-
-        static string WriteTemp(string[] lines) {
-            string file = Path.GetTempFileName();
-            File.WriteAllLines(file, lines);
-            return file;
         }
     }
 }
