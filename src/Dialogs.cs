@@ -34,18 +34,21 @@ namespace Fenreza {
             promptLbl.SetBounds(10, 10, 280, 20);
             entryBox.Name = "entryBox";
             entryBox.SetBounds(10, 34, 280, 20);
-            Button okBtn = new Button();
-            okBtn.Text = "OK";
-            okBtn.DialogResult = DialogResult.OK;
-            okBtn.SetBounds(130, 66, 75, 23);
-            Button cancelBtn = new Button();
-            cancelBtn.Text = "Cancel";
-            cancelBtn.DialogResult = DialogResult.Cancel;
-            cancelBtn.SetBounds(215, 66, 75, 23);
+            Button okBtn = DialogButton("OK", DialogResult.OK, 130);
+            Button cancelBtn = DialogButton("Cancel", DialogResult.Cancel, 215);
             dialog.Controls.AddRange(new Control[] { promptLbl, entryBox, okBtn, cancelBtn });
             dialog.AcceptButton = okBtn;
             dialog.CancelButton = cancelBtn;
             return okBtn;
+        }
+
+        /// <summary>A button on the dialogs' bottom row that closes them with its result.</summary>
+        internal static Button DialogButton(string text, DialogResult result, int left) {
+            Button button = new Button();
+            button.Text = text;
+            button.DialogResult = result;
+            button.SetBounds(left, 66, 75, 23);
+            return button;
         }
     }
 
@@ -83,10 +86,7 @@ namespace Fenreza {
             resultLbl.Name = "resultLbl";
             resultLbl.Text = "Sending...";
             resultLbl.SetBounds(10, 40, 320, 20);
-            Button closeBtn = new Button();
-            closeBtn.Text = "Close";
-            closeBtn.DialogResult = DialogResult.Cancel;
-            closeBtn.SetBounds(255, 68, 75, 23);
+            Button closeBtn = PasswordDialog.DialogButton("Close", DialogResult.Cancel, 255);
             Controls.AddRange(new Control[] { progressBar, resultLbl, closeBtn });
             CancelButton = closeBtn;
             FormClosing += delegate { mainForm.StopUpgrade(); };

@@ -42,10 +42,11 @@ class Bms:
         if mtime == self.mtime:
             return
         self.mtime = mtime
-        for key, value in self.read_file().items():
+        lines = self.read_file()
+        for key, value in lines.items():
             if self.file.get(key) != value:
                 self.data[key] = bytearray.fromhex(value)
-        self.file = self.read_file()
+        self.file = lines
 
     def monitored_cell(self):
         """Fills the monitored cell's readings from the graph data of the cell the program chose."""
