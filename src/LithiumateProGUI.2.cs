@@ -518,7 +518,7 @@ namespace Fenreza
                 pnlMinTempBar.Top = pnlTempMeter.Height * Math.Max(0, TempMeterMax - cellTempVal) / 120;
                 pnlMinTempBar.BackColor = cellTempVal > cellTempMaxLine | cellTempVal < cellMinLine ? FaultBackColor :
                                           cellTempVal > cellTempHighLine | cellTempVal < cellLowLine ? WarningBackColor : OkBackColor;
-                minTempBox.Text = tempTipStr;
+                minTempBox.Text = cellTempVal.ToString();
 
                 prevMinCellTempPt = PlotSegment(prevMinCellTempPt, pnlMinTempBar.Top, plotCellTempColor);
             }
@@ -569,7 +569,7 @@ namespace Fenreza
                 pnlMaxTempBar.Top = pnlTempMeter.Height * Math.Max(0, TempMeterMax - cellTempVal) / 120;
                 pnlMaxTempBar.BackColor = cellTempVal > cellTempMaxLine | cellTempVal < cellMinLine ? FaultBackColor :
                                           cellTempVal > cellTempHighLine | cellTempVal < cellLowLine ? WarningBackColor : OkBackColor;
-                maxTempBox.Text = tempTipStr;
+                maxTempBox.Text = cellTempVal.ToString();
 
                 prevMaxCellTempPt = PlotSegment(prevMaxCellTempPt, pnlMaxTempBar.Top, plotCellTempColor);
             }
@@ -907,8 +907,8 @@ namespace Fenreza
 
             string monitoredCellData = "";
             // Capture data keeps every field tab-separated, even no-reading ones. The label text
-            // drops fields whose raw reading is the no-reading value: 255, or 127 for the
-            // temperature.
+            // drops fields whose raw reading is the no-reading value 255, which the temperature
+            // text shows as "127".
             monitCellCaptureData = "";
             string string_rev225 = FormatIntCellVoltage(ParseDataInt(variablesBuffer, "67", 1));
             monitCellCaptureData += string_rev225 + '\t';

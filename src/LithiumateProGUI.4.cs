@@ -156,6 +156,7 @@ namespace Fenreza
             bool isSetting = ParseDataBool(variablesBuffer, "20", 0);
 
             PasswordDialog passwordDialog = new PasswordDialog(isSetting);
+            passwordDialog.Controls["entryBox"].Validating += PassWordBox_Validating;
             if (passwordDialog.ShowDialog() == DialogResult.OK)
             {
                 int passWord = passwordDialog.passWord;
@@ -512,7 +513,8 @@ namespace Fenreza
                                 UpdateTabsFromVars();
                                 // The pack graphs have no graph data of their own: their bar
                                 // follows the meter it shows.
-                                if (graphParameter > GraphParameter.CellResGraph) {
+                                if (graphParameter > GraphParameter.CellResGraph)
+                                {
                                     UpdNoOfHistogBars(1);
                                     GraphPackParam();
                                 }

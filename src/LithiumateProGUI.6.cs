@@ -117,7 +117,8 @@ namespace Fenreza {
         }
 
         private void CANReadThreadFunc() {
-            while (true) {
+            // A thread that the form has since replaced or dropped ends here.
+            while (Thread.CurrentThread == m_ReadThread) {
                 ReadMessages();
                 Thread.Sleep(10);
             }

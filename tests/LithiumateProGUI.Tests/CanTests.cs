@@ -88,6 +88,21 @@ namespace LithiumateProGUI.Tests {
             });
         }
 
+        [Fact]
+        public void NoReadingGoesOnAfterReleaseFromTheThread() {
+            FormHarness.Run(form => {
+                Init(form, "rdbManual");
+                form.Get<RadioButton>("rdbEvent").Checked = true;
+                form.Call("btnRelease_Click", null, EventArgs.Empty);
+                for (int i = 0; i < 10; i++) {
+                    System.Threading.Thread.Sleep(20);
+                    Application.DoEvents();
+                }
+                ListBox info = form.Get<ListBox>("lbxInfo");
+                Assert.Equal("Channel released", info.Items[info.Items.Count - 1]);
+            });
+        }
+
         [Theory]
         [InlineData("680", 1, "A")]
         [InlineData("680", 2, "")]

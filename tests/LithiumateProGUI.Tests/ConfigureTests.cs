@@ -48,6 +48,25 @@ namespace LithiumateProGUI.Tests {
         }
 
         [Fact]
+        public void NewPasswordIsClampedWhenItsBoxIsLeft() {
+            FormHarness.Run(form => {
+                using (var bms = new BmsStandIn()) {
+                    bms.Connect(form);
+                    EnterSettingsMode(form, bms, "1234");
+                    string shown = null;
+                    using (new DialogAnswers(dialog => {
+                        Control box = dialog.Controls.Find("entryBox", true)[0];
+                        box.Text = "70000";
+                        dialog.ValidateChildren();
+                        shown = box.Text;
+                        ((Button)dialog.AcceptButton).PerformClick();
+                    })) form.Call("LockPictClick", null, EventArgs.Empty);
+                    Assert.Equal("65535", shown);
+                }
+            });
+        }
+
+        [Fact]
         public void SettingsShownAndTakenBackAreUnchanged() {
             FormHarness.Run(form => {
                 using (var bms = new BmsStandIn()) {
