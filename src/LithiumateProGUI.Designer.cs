@@ -10,7 +10,7 @@ namespace Fenreza {
         private MenuStrip mainMenu;
         private ToolStripMenuItem fileMenu, viewMenu, bmsMenu, helpMenu, captureDataFileMenuItem;
         private ToolStripMenuItem captureDataStartMenuItem, captureDataStopMenuItem;
-        private ToolStripMenuItem loadConfigFromFileMenuItem, saveConfigToFileMenuItem, exitMenuItem;
+        private ToolStripMenuItem exitMenuItem;
         private ToolStripMenuItem showMonitorTabMenuItem, showStatusTabMenuItem, showGraphTabMenuItem;
         private ToolStripMenuItem showConfigTabMenuItem, showTestTabMenuItem, showTerminalMenuItem;
         private ToolStripMenuItem sourceCurrentMeterMenuItem, loadCurrentMeterMenuItem;
@@ -23,14 +23,13 @@ namespace Fenreza {
         private ToolStripMenuItem trip1kWhMenuItem, trip5kWhMenuItem, trip10kWhMenuItem, trip50kWhMenuItem;
         private ToolStripMenuItem trip100kWhMenuItem, tripMeterModesMenuItem, tripModeDischargeOnlyMenuItem;
         private ToolStripMenuItem tripModeRegardlessMenuItem, tripModeResetByVsPowerMenuItem;
-        private ToolStripMenuItem tripResetMenuItem, temperatureMenuItem, temperCellsMenuItem;
+        private ToolStripMenuItem temperatureMenuItem, temperCellsMenuItem;
         private ToolStripMenuItem temperCellBoardsMenuItem, cellNumberingMenuItem;
         private ToolStripMenuItem cellNumberStartFrom0MenuItem, cellNumberStartFrom1MenuItem;
         private ToolStripMenuItem cellNumberStartFromMostPositiveMenuItem;
         private ToolStripMenuItem cellNumberStartFromMostNegativeMenuItem, sortedHistogramMenuItem;
         private ToolStripMenuItem showPeakValuesMenuItem, resetPlotMenuItem, clearTerminalMenuItem;
-        private ToolStripMenuItem loadConfigFromBmsMenuItem, saveConfigToBmsMenuItem;
-        private ToolStripMenuItem loadFactoryConfigMenuItem, passwordMenuItem, resetBmsMenuItem;
+        private ToolStripMenuItem passwordMenuItem, resetBmsMenuItem;
         private ToolStripMenuItem resetPortMenuItem, clearFaultMenuItem, upgradeSoftwareMenuItem;
         private ToolStripMenuItem openManualUrlMenuItem, openTechSupportUrlMenuItem;
         private ToolStripMenuItem downloadSoftwareMenuItem, upgradeGuiMenuItem, aboutMenuItem;
@@ -70,7 +69,7 @@ namespace Fenreza {
         private Button loadPreset5Btn, loadPreset20Btn, loadPreset50Btn, loadPreset100Btn, loadPreset200Btn;
         private Button loadPreset400Btn, loadPreset600Btn, faultOutForceBtn, dischargeOkOutForceBtn;
         private Button chargeOkOutForceBtn, fanOutForceBtn, forcePreset0Btn, forcePreset1Btn;
-        private Button forcePreset2Btn, restoreAutoCtrlBtn, clearFaultBtn, btnInit, btnRelease, btnRead;
+        private Button forcePreset2Btn, restoreAutoCtrlBtn, btnInit, btnRelease, btnRead;
         private Button btnMsgClear, btnWrite, btnStatus, btnReset, btnInfoClear;
         private TextBox tickBox, rxLengthBox, socBox, packVtgBox, packCurrBox, packPowerBox, minCellVtgBox;
         private TextBox minCellResBox, minTempBox, avgCellVtgBox, avgCellResNoBox, avgTempBox, maxCellVtgBox;
@@ -187,9 +186,6 @@ namespace Fenreza {
             captureDataStopMenuItem = AddMenuItem(fileMenu, "captureDataStopMenuItem", "Stop capture", CaptureDataStopMenuClick);
             captureDataStopMenuItem.Enabled = false;
             fileMenu.DropDownItems.Add(new ToolStripSeparator());
-            loadConfigFromFileMenuItem = AddMenuItem(fileMenu, "loadConfigFromFileMenuItem", "Load settings from file...", LoadConfigFromFile);
-            saveConfigToFileMenuItem = AddMenuItem(fileMenu, "saveConfigToFileMenuItem", "Save settings to file...", SaveConfigToFile);
-            fileMenu.DropDownItems.Add(new ToolStripSeparator());
             exitMenuItem = AddMenuItem(fileMenu, "exitMenuItem", "Exit", ExitMenuClick);
             showMonitorTabMenuItem = AddMenuItem(viewMenu, "showMonitorTabMenuItem", "Meters", ShowMonitorTabMenuClick);
             showStatusTabMenuItem = AddMenuItem(viewMenu, "showStatusTabMenuItem", "Status", ShowStatusTabMenuClick);
@@ -227,7 +223,6 @@ namespace Fenreza {
             tripModeDischargeOnlyMenuItem = AddMenuItem(tripMeterModesMenuItem, "tripModeDischargeOnlyMenuItem", "Discharge only", TripMeterModeChanged);
             tripModeRegardlessMenuItem = AddMenuItem(tripMeterModesMenuItem, "tripModeRegardlessMenuItem", "Regardless of power", TripMeterModeChanged);
             tripModeResetByVsPowerMenuItem = AddMenuItem(tripMeterModesMenuItem, "tripModeResetByVsPowerMenuItem", "Reset by source power", TripMeterModeChanged);
-            tripResetMenuItem = AddMenuItem(viewMenu, "tripResetMenuItem", "Reset trip meter", TripResetClick);
             temperatureMenuItem = AddMenuItem(viewMenu, "temperatureMenuItem", "Temperature of", null);
             temperCellsMenuItem = AddMenuItem(temperatureMenuItem, "temperCellsMenuItem", "Cells", TempCellsMenuClick);
             temperCellsMenuItem.CheckOnClick = true;
@@ -250,9 +245,6 @@ namespace Fenreza {
             showPeakValuesMenuItem.CheckOnClick = true;
             resetPlotMenuItem = AddMenuItem(viewMenu, "resetPlotMenuItem", "Reset plot", ResetPlotMenuItemClick);
             clearTerminalMenuItem = AddMenuItem(viewMenu, "clearTerminalMenuItem", "Clear terminal", ClearTerminalMenu);
-            loadConfigFromBmsMenuItem = AddMenuItem(bmsMenu, "loadConfigFromBmsMenuItem", "Load settings from BMS", LoadConfigFromBms);
-            saveConfigToBmsMenuItem = AddMenuItem(bmsMenu, "saveConfigToBmsMenuItem", "Write settings to BMS", SaveConfigToBms);
-            loadFactoryConfigMenuItem = AddMenuItem(bmsMenu, "loadFactoryConfigMenuItem", "Factory settings", LoadFactoryConfig);
             passwordMenuItem = AddMenuItem(bmsMenu, "passwordMenuItem", "Password...", PasswordMenuClick);
             bmsMenu.DropDownItems.Add(new ToolStripSeparator());
             resetBmsMenuItem = AddMenuItem(bmsMenu, "resetBmsMenuItem", "Reset BMS", ResetBmsMenuClick);
@@ -1780,8 +1772,6 @@ namespace Fenreza {
             Caption(analogOverridePnl, "Analog outputs are forced", 4, 4, 300);
             restoreAutoCtrlBtn = Place(TabBmsTest, new Button(), "restoreAutoCtrlBtn", 8, 386, 200, 23, "Restore automatic control");
             restoreAutoCtrlBtn.Click += RestoreAutoCtrlBtn_Click;
-            clearFaultBtn = Place(TabBmsTest, new Button(), "clearFaultBtn", 220, 386, 150, 23, "Clear fault");
-            clearFaultBtn.Click += ClearFaultMenuClick;
             Caption(TabBmsTest, "Source power", 420, 33, 120);
             sourcePwrTestLbl = Place(TabBmsTest, new Label(), "sourcePwrTestLbl", 540, 30, 70, 18, null);
             sourcePwrTestLbl.BorderStyle = BorderStyle.FixedSingle;

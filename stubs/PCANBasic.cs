@@ -19,12 +19,10 @@ namespace Peak.Can.Basic {
         PCAN_ERROR_BUSHEAVY = 0x00008,
         PCAN_ERROR_BUSOFF = 0x00010,
         PCAN_ERROR_QRCVEMPTY = 0x00020,
-        PCAN_ERROR_ILLPARAMVAL = 0x08000,
         PCAN_ERROR_INITIALIZE = 0x40000,
     }
 
     public enum TPCANBaudrate : ushort {
-        PCAN_BAUD_250K = 0x011C,
         PCAN_BAUD_500K = 0x001C,
     }
 
@@ -37,8 +35,6 @@ namespace Peak.Can.Basic {
 
     public struct TPCANTimestamp {
         public uint millis;
-        public ushort millis_overflow;
-        public ushort micros;
     }
 
     public static class PCANBasic {
@@ -52,7 +48,6 @@ namespace Peak.Can.Basic {
 
         public static TPCANStatus Initialize(ushort channel, TPCANBaudrate baudrate) {
             lock (busLock) {
-                if (channel != PCAN_USBBUS1) return TPCANStatus.PCAN_ERROR_ILLPARAMVAL;
                 initialized.Add(channel);
                 rxQueue.Clear();
                 return TPCANStatus.PCAN_ERROR_OK;
@@ -68,14 +63,11 @@ namespace Peak.Can.Basic {
         public static TPCANStatus Write(ushort channel, ref TPCANMsg msg) {
             lock (busLock) {
                 if (!initialized.Contains(channel)) return TPCANStatus.PCAN_ERROR_INITIALIZE;
-                if (msg.LEN > 8) return TPCANStatus.PCAN_ERROR_ILLPARAMVAL;
                 TPCANMsg echo = msg;
                 echo.DATA = new byte[8];
                 if (msg.DATA != null) Array.Copy(msg.DATA, echo.DATA, Math.Min(8, msg.DATA.Length));
-                double ms = (DateTime.Now - started).TotalMilliseconds;
                 TPCANTimestamp stamp = new TPCANTimestamp();
-                stamp.millis = (uint)ms;
-                stamp.micros = (ushort)((ms - Math.Floor(ms)) * 1000);
+                stamp.millis = (uint)(DateTime.Now - started).TotalMilliseconds;
                 rxQueue.Enqueue(new KeyValuePair<TPCANMsg, TPCANTimestamp>(echo, stamp));
                 return TPCANStatus.PCAN_ERROR_OK;
             }
@@ -110,16 +102,8 @@ namespace Peak.Can.Basic {
 
         public static TPCANStatus GetErrorText(TPCANStatus error, ushort language, StringBuilder buffer) {
             buffer.Clear();
-            switch (error) {
-                case TPCANStatus.PCAN_ERROR_OK: buffer.Append("No error"); break;
-                case TPCANStatus.PCAN_ERROR_BUSLIGHT: buffer.Append("Bus error: an error counter reached the 'light' limit"); break;
-                case TPCANStatus.PCAN_ERROR_BUSHEAVY: buffer.Append("Bus error: an error counter reached the 'heavy' limit"); break;
-                case TPCANStatus.PCAN_ERROR_BUSOFF: buffer.Append("Bus error: the CAN controller is in bus-off state"); break;
-                case TPCANStatus.PCAN_ERROR_QRCVEMPTY: buffer.Append("The receive queue is empty"); break;
-                case TPCANStatus.PCAN_ERROR_ILLPARAMVAL: buffer.Append("Invalid parameter value"); break;
-                case TPCANStatus.PCAN_ERROR_INITIALIZE: buffer.Append("The channel is not initialized"); break;
-                default: return TPCANStatus.PCAN_ERROR_ILLPARAMVAL;
-            }
+            // The program asks only for the texts of failures, and the stand-in's one failure is this.
+            if (error == TPCANStatus.PCAN_ERROR_INITIALIZE) buffer.Append("The channel is not initialized");
             return TPCANStatus.PCAN_ERROR_OK;
         }
     }
