@@ -156,10 +156,9 @@ namespace Fenreza
 
             noOfCellBoardsSeenBox.Text = totalCombinedBoards.ToString();
 
-            // This only sets the series count used for the calculated-total box just below. Note
-            // that the later pack-voltage tip zones and charger Vmax also read the overwritten
-            // value.
-            if (totalCombinedBoards == 256) noOfSeriesCells = 256; // Just for this box, so that 256 is seen when all boards are actually present.
+            // A one-byte series count of 0 stands for 256 when all 256 boards are seen. The later
+            // pack-voltage tip zones and charger Vmax also read this value.
+            if (totalCombinedBoards == 256 & noOfSeriesCells == 0) noOfSeriesCells = 256; // Just for this box, so that 256 is seen when all boards are actually present.
 
             int SIPCells = ParseDataInt(variablesBuffer, "71", 1);
             stringsInParallConfigBox.Text = SIPCells.ToString();

@@ -128,7 +128,9 @@ namespace Fenreza
             // Left padding equal to the unused width keeps a narrower, still-growing bitmap
             // right-aligned, so the newest column always sits at the right edge of the box.
             plotPixBox.Padding = new Padding(plotPixBox.Width - plotImg.Width, 0, 0, 0);
+            Image shownImg = plotPixBox.Image;
             plotPixBox.Image = plotImg;
+            if (shownImg != null) shownImg.Dispose();
         }
 
         private void UpdateInputCtrls()
@@ -588,12 +590,18 @@ namespace Fenreza
             // Cancelling the dialog writes nothing.
             if (DialogResult.Cancel == saveConfigFileDialog.ShowDialog()) return;
             StreamWriter myFile = new StreamWriter(saveConfigFileDialog.FileName);
-            // The form is read into the buffer first, so the file holds what the form shows rather
-            // than the last buffer contents.
-            GetConfigFromForm();
-            // The whole configuration is written as a single line.
-            myFile.WriteLine(configurationBuffer);
-            myFile.Close();
+            try
+            {
+                // The form is read into the buffer first, so the file holds what the form shows
+                // rather than the last buffer contents.
+                GetConfigFromForm();
+                // The whole configuration is written as a single line.
+                myFile.WriteLine(configurationBuffer);
+            }
+            finally
+            {
+                myFile.Close();
+            }
         }
 
         private void LoadConfigFromFile(object sender, EventArgs e)
@@ -602,8 +610,14 @@ namespace Fenreza
             StreamReader myFile = new StreamReader(openConfigFileDialog.FileName);
             // Only the first line is read, matching the single line written by SaveConfigToFile.
             // The tabs are refreshed afterwards so the form shows the loaded values.
-            configurationBuffer = myFile.ReadLine();
-            myFile.Close();
+            try
+            {
+                configurationBuffer = myFile.ReadLine();
+            }
+            finally
+            {
+                myFile.Close();
+            }
             UpdateTabsFromConfigStngs();
         }
     }

@@ -50,11 +50,11 @@ namespace Fenreza
             if (!int.TryParse(forceSocBox.Text, out forceVal)) forceVal = 100;
             StuffDataInt(ref variablesBuffer, forceVal * 2, "0E", 1);
 
-            if (!int.TryParse(forceCclBox.Text, out forceVal)) forceVal = 128;
+            if (!int.TryParse(forceCclBox.Text, out forceVal)) forceVal = 50;
             // The percentage is scaled to 0–255. Example: 50% gives 127.5, which rounds to 128.
             StuffDataInt(ref variablesBuffer, (int)(Math.Round(forceVal * 255.0f / 100.0f)), "0B", 1);
 
-            if (!int.TryParse(forceDclBox.Text, out forceVal)) forceVal = 128;
+            if (!int.TryParse(forceDclBox.Text, out forceVal)) forceVal = 50;
             StuffDataInt(ref variablesBuffer, (int)(Math.Round(forceVal * 255.0f / 100.0f)), "0C", 1);
 
             // The forced values only take effect when the next SetVars sends the buffer.
@@ -143,6 +143,7 @@ namespace Fenreza
             try
             {
                 GC.ReRegisterForFinalize(serialComPort);
+                GC.ReRegisterForFinalize(comPortStream);
             }
             catch
             {
@@ -904,7 +905,8 @@ namespace Fenreza
                         noOfCellsInSeriesBox.Text = "0";
                         for (int i = 0; i < 16; i++) GetTextBox("tbBankCells" + i.ToString() + "Box").Text = "0";
                         GetConfigFromForm();
-                        bmsTxSucceeded = TxBuffToComPort('S', configurationBuffer);
+                        // As in SetStngs, an older unit takes the settings without the extra parameters.
+                        bmsTxSucceeded = TxBuffToComPort('S', swrRevLevel205 ? configurationBuffer : configurationBuffer.Substring(0, NoOfConfigPlusMetricsBytes * 2));
                     }
                     commToBmsState = CommToBmsState.ResetBMS;
                     break;

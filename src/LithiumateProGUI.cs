@@ -333,9 +333,8 @@ namespace Fenreza {
             GC.SuppressFinalize(serialComPort);
 
             // The starting state comes from the saved port. GetAppPreferences runs after this and
-            // turns an empty PortName into NoneStr, but this check has already used the value it
-            // had before that.
-            commToBmsState = ((savedSettings.PortName == NoneStr) ? 
+            // turns an empty PortName into NoneStr, so an empty name is taken as NoneStr here too.
+            commToBmsState = ((savedSettings.PortName == NoneStr || savedSettings.PortName == "") ? 
                 CommToBmsState.ScanForBms : CommToBmsState.BmsDisconnected);
 
             // DataReceived is raised on a worker thread, not the UI thread.

@@ -36,11 +36,14 @@ namespace Fenreza {
                     #region openTxtFile
                     // open file in write mode
                     StreamWriter bw = new StreamWriter(captureFilePath);
-                    bw.WriteLine(captureHeader);
+                    try {
+                        bw.WriteLine(captureHeader);
+                    } finally {
+                        bw.Close();
+                    }
                     // Start and record are only enabled once the header was written successfully.
                     // On an exception they keep their previous state.
                     captureDataStartMenuItem.Enabled = true;
-                    bw.Close();
                     captureFileNameLbl.Text = captureFilePath;
                     recordBtn.Enabled = true;
                     #endregion
@@ -187,55 +190,58 @@ namespace Fenreza {
                     string ad = "";
 
                     string upgradeErr = "";
-                    for (; ; ) {
-                        pl = tr.ReadLine();
-                        if (pl == UpgradeLastLine) {
-                            break;
-                        } else if (pl == null || pl.Length != UpgradeFileLineLength) {
-                            upgradeErr = "Wrong lenght";
-                            break;
-                        } else if (pl.Substring(0, UpgradeLinePreamble.Length) != UpgradeLinePreamble) {
-                            upgradeErr = "Wrong preamble";
-                            break;
-                        } else {
-                            pl = pl.Substring(1); // strip off the ':'
-                        }
-                        if (!System.Text.RegularExpressions.Regex.IsMatch(pl,
-                            @"\A\b[0-9a-fA-F]+\b\Z")) {
-                            upgradeErr = "Not hex";
-                            break;
-                        }
-                        if (pl.Substring(UpgradeLineTypeStart,
-                            UpgradeLineType.Length) != UpgradeLineType) {
-                            upgradeErr = "Not 00 type";
-                            break;
-                        }
-                        // Every byte of the line, including the trailing checksum byte, is summed.
-                        // A valid record makes the low 8 bits of the sum zero, so a line with
-                        // bytes 0x10 and 0xF0 sums to 0x100 and passes.
-                        int checkSum = 0;
-                        for (int i = 0; i < pl.Length / 2; i++) {
-                            checkSum += ParseDataIntInt(pl, i * 2, 1);
-                        }
-                        if ((checkSum & 0xFF) != 0x00) {
-                            upgradeErr = "Checksum error";
-                            break;
-                        }
-                        // Each stored block is the address field followed by the data bytes, with
-                        // the record type and the two-character checksum removed.
-                        ad = pl.Substring(UpgradeLineAddressStart,
-                                          UpgradeFileAddressLength);
-                        pl = pl.Substring(UpgradeLineAddressStart +
-                            UpgradeFileAddressLength + UpgradeLineType.Length);
-                        pl = pl.Substring(0, pl.Length - 2); // strip off the two character checksum
-                        pl = ad + pl;
-                        // upgradeBuffer must have room for every data line in the file. bl counts
-                        // lines stored and becomes noOfUpgradeBlocks.
-                        upgradeBuffer[bl] = pl;
-                        upgradeTextArea.Text += pl + "\n";
-                        bl++;
-                    } // for
-                    tr.Close();
+                    try {
+                        for (; ; ) {
+                            pl = tr.ReadLine();
+                            if (pl == UpgradeLastLine) {
+                                break;
+                            } else if (pl == null || pl.Length != UpgradeFileLineLength) {
+                                upgradeErr = "Wrong lenght";
+                                break;
+                            } else if (pl.Substring(0, UpgradeLinePreamble.Length) != UpgradeLinePreamble) {
+                                upgradeErr = "Wrong preamble";
+                                break;
+                            } else {
+                                pl = pl.Substring(1); // strip off the ':'
+                            }
+                            if (!System.Text.RegularExpressions.Regex.IsMatch(pl,
+                                @"\A\b[0-9a-fA-F]+\b\Z")) {
+                                upgradeErr = "Not hex";
+                                break;
+                            }
+                            if (pl.Substring(UpgradeLineTypeStart,
+                                UpgradeLineType.Length) != UpgradeLineType) {
+                                upgradeErr = "Not 00 type";
+                                break;
+                            }
+                            // Every byte of the line, including the trailing checksum byte, is summed.
+                            // A valid record makes the low 8 bits of the sum zero, so a line with
+                            // bytes 0x10 and 0xF0 sums to 0x100 and passes.
+                            int checkSum = 0;
+                            for (int i = 0; i < pl.Length / 2; i++) {
+                                checkSum += ParseDataIntInt(pl, i * 2, 1);
+                            }
+                            if ((checkSum & 0xFF) != 0x00) {
+                                upgradeErr = "Checksum error";
+                                break;
+                            }
+                            // Each stored block is the address field followed by the data bytes, with
+                            // the record type and the two-character checksum removed.
+                            ad = pl.Substring(UpgradeLineAddressStart,
+                                              UpgradeFileAddressLength);
+                            pl = pl.Substring(UpgradeLineAddressStart +
+                                UpgradeFileAddressLength + UpgradeLineType.Length);
+                            pl = pl.Substring(0, pl.Length - 2); // strip off the two character checksum
+                            pl = ad + pl;
+                            // upgradeBuffer must have room for every data line in the file. bl counts
+                            // lines stored and becomes noOfUpgradeBlocks.
+                            upgradeBuffer[bl] = pl;
+                            upgradeTextArea.Text += pl + "\n";
+                            bl++;
+                        } // for
+                    } finally {
+                        tr.Close();
+                    }
                     #endregion
                     // The upgrade only starts when the whole file parsed without error. A bad line
                     // anywhere rejects the file, though lines before it were already echoed to
@@ -594,7 +600,9 @@ namespace Fenreza {
             prevYPixel = -1;
             Bitmap plotImg = new Bitmap(nomResCurvePixBox.Width - 4,
                                         nomResCurvePixBox.Height - 4);
+            Image shownImg = nomResCurvePixBox.Image;
             nomResCurvePixBox.Image = plotImg;
+            if (shownImg != null) shownImg.Dispose();
             
             // Shifts the curve so that 25 °C always plots at exactly 100 % of nominal resistance.
             double tminus25mod = ResPctAtTemp(25, resSlope, deltaRes,
@@ -656,7 +664,9 @@ namespace Fenreza {
             prevYPixel = -1;
             Bitmap plotImg = new Bitmap(resVsSocPixBox.Width - 4,
                                         resVsSocPixBox.Height - 4);
+            Image shownImg = resVsSocPixBox.Image;
             resVsSocPixBox.Image = plotImg;
+            if (shownImg != null) shownImg.Dispose();
             // at end of an empty cell, more resistance
             double soc50 = ResPctAtSOC(50, resSlope, deltaRes, cornerSOC, 0);
             double ofstRes = 100 - soc50;
@@ -721,7 +731,9 @@ namespace Fenreza {
             double coeff;
             prevYPixel = -1;
             Bitmap plotImg = new Bitmap(ocvCoeffPixBox.Width - 4, ocvCoeffPixBox.Height - 4);
+            Image shownImg = ocvCoeffPixBox.Image;
             ocvCoeffPixBox.Image = plotImg;
+            if (shownImg != null) shownImg.Dispose();
             int graphWidth = 302, graphHeight = 199;
             // The loop starts one pixel left of 0 % so the first drawn column already joins a
             // previous point.

@@ -130,19 +130,24 @@ namespace LithiumateProGUI.Tests {
             });
         }
     
-        [Fact]
-        public void ClearedCellsAreWrittenThenTheBmsIsReset() {
+        [Theory]
+        [InlineData("00E2", "B8", 115)]
+        [InlineData("00CC", "A8", 114)]   // 2.04 takes the settings without the curve parameters
+        public void ClearedCellsAreWrittenThenTheBmsIsReset(string revision, string settingsBytes, int variablesBytes) {
             FormHarness.Run(form => {
                 using (var bms = new BmsStandIn()) {
+                    bms.SetData("identity", "02" + revision + "04D2");
+                    bms.SetData("settings", bms.Send("s").Substring(4, 2 * Convert.ToInt32(settingsBytes, 16)));
+                    bms.SetData("variables", bms.Send("x").Substring(4, 2 * variablesBytes));
                     bms.Connect(form);
                     EnterSettingsMode(form, bms, "1234");
                     form.Get<TextBox>("tbBankCells12Box").Text = "4";
                     form.Call("ClearCellsBtnClick", null, EventArgs.Empty);
                     bms.Poll(form);   // ReLearn
-                    Assert.StartsWith("|s" + "B8" + new string('0', 64), bms.Send("s"));
+                    Assert.StartsWith("|s" + settingsBytes + new string('0', 64), bms.Send("s"));
                     bms.Poll(form);   // ResetBMS
                     Assert.Equal("GetConst", BmsStandIn.State(form));
-                    Assert.StartsWith("|x73" + "00", bms.Send("x"));
+                    Assert.StartsWith("|x" + variablesBytes.ToString("X2") + "00", bms.Send("x"));
                 }
             });
         }
