@@ -128,8 +128,16 @@ namespace Fenreza
             // Left padding equal to the unused width keeps a narrower, still-growing bitmap
             // right-aligned, so the newest column always sits at the right edge of the box.
             plotPixBox.Padding = new Padding(plotPixBox.Width - plotImg.Width, 0, 0, 0);
-            Image shownImg = plotPixBox.Image;
-            plotPixBox.Image = plotImg;
+            ShowImage(plotPixBox, plotImg);
+        }
+
+        /// <summary>
+        /// Shows a new bitmap in a picture box and disposes the one it showed before.
+        /// </summary>
+        private static void ShowImage(PictureBox pictureBox, Image newImg)
+        {
+            Image shownImg = pictureBox.Image;
+            pictureBox.Image = newImg;
             if (shownImg != null) shownImg.Dispose();
         }
 

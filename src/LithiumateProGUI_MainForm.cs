@@ -600,9 +600,7 @@ namespace Fenreza {
             prevYPixel = -1;
             Bitmap plotImg = new Bitmap(nomResCurvePixBox.Width - 4,
                                         nomResCurvePixBox.Height - 4);
-            Image shownImg = nomResCurvePixBox.Image;
-            nomResCurvePixBox.Image = plotImg;
-            if (shownImg != null) shownImg.Dispose();
+            ShowImage(nomResCurvePixBox, plotImg);
             
             // Shifts the curve so that 25 °C always plots at exactly 100 % of nominal resistance.
             double tminus25mod = ResPctAtTemp(25, resSlope, deltaRes,
@@ -664,9 +662,7 @@ namespace Fenreza {
             prevYPixel = -1;
             Bitmap plotImg = new Bitmap(resVsSocPixBox.Width - 4,
                                         resVsSocPixBox.Height - 4);
-            Image shownImg = resVsSocPixBox.Image;
-            resVsSocPixBox.Image = plotImg;
-            if (shownImg != null) shownImg.Dispose();
+            ShowImage(resVsSocPixBox, plotImg);
             // at end of an empty cell, more resistance
             double soc50 = ResPctAtSOC(50, resSlope, deltaRes, cornerSOC, 0);
             double ofstRes = 100 - soc50;
@@ -731,9 +727,7 @@ namespace Fenreza {
             double coeff;
             prevYPixel = -1;
             Bitmap plotImg = new Bitmap(ocvCoeffPixBox.Width - 4, ocvCoeffPixBox.Height - 4);
-            Image shownImg = ocvCoeffPixBox.Image;
-            ocvCoeffPixBox.Image = plotImg;
-            if (shownImg != null) shownImg.Dispose();
+            ShowImage(ocvCoeffPixBox, plotImg);
             int graphWidth = 302, graphHeight = 199;
             // The loop starts one pixel left of 0 % so the first drawn column already joins a
             // previous point.
