@@ -890,9 +890,9 @@ namespace Fenreza
                     }
                     // Only the leading part of the variables buffer is sent back. The extra
                     // monitoring bytes the unit appends are not part of a write.
-                    if (variablesBuffer.Length >= (NoOfVariableBytes + 11 - NoOfXtraVarByts) * 2)
+                    if (variablesBuffer.Length >= NoOfVariableBytes * 2)
                     {
-                        newMsgString = variablesBuffer.Substring(0, (NoOfVariableBytes + 11 - NoOfXtraVarByts) * 2 );
+                        newMsgString = variablesBuffer.Substring(0, NoOfVariableBytes * 2);
                         bmsTxSucceeded = TxBuffToComPort('X', newMsgString);
                     }
                     commToBmsState = CommToBmsState.GetVars;
@@ -916,7 +916,7 @@ namespace Fenreza
                     // the variables buffer. This needs a variables reply of at least that length
                     // to be present.
                     StuffDataHexStr(ref variablesBuffer, "FF", "00", 1);
-                    newMsgString = variablesBuffer.Substring(0, 206);
+                    newMsgString = variablesBuffer.Substring(0, NoOfVariableBytes * 2);
                     bmsTxSucceeded = TxBuffToComPort('X', newMsgString);
                     commToBmsState = CommToBmsState.GetConst;
                     break;

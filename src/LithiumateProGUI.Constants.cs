@@ -34,8 +34,8 @@ namespace Fenreza {
         private const int Rev220NoOfXtraVarByts = 12;
         private const int NoOfConfigPlusMetricsBytes = 168;
         private const int NoOfConfigPlusExtParamBytes = NoOfConfigPlusMetricsBytes + 16;
-        //  Temperatures travel as degC + 128, and bit 7 of the output flags is the fan.
-        private const int NoOfUpgradeBytes = 128;
+        //  Temperatures travel as degC + 128.
+        private const int TemperatureOffset = 128;
 
         //  Identity reply ('q'): type, revision (2 bytes), serial number (2 bytes).
         private const string SerialNumber = "03";
@@ -191,7 +191,6 @@ namespace Fenreza {
         private const float MaxReportedCellVtg = 4.55f;
         private const int GraphMinTemp = -30;
         private const int TempMeterMax = 80;
-        private const int NomTemperature = 25;
         private const int ResVsTempGraphWidth = 303;
         private const int ResVsTempGraphBottom = 8 + 199;
         private const int ResVsSocGraphWidth = 293;

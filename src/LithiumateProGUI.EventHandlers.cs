@@ -610,7 +610,7 @@ namespace Fenreza {
             for (xPixel = 0; xPixel < ResVsTempGraphWidth; xPixel++) {
                 // This maps 303 pixels across the range -40 °C to 70 °C. Pixel 0 is -40 °C, and
                 // pixel 303 would be 70 °C.
-                aTemp = -40 + 1.0 * xPixel * 110 / 303;
+                aTemp = -40 + 1.0 * xPixel * 110 / ResVsTempGraphWidth;
                 aRes = ResPctAtTemp(aTemp, resSlope, deltaRes, cornerTemp, ofstRes);
                         // % of nominal resistance
                 // plot either dot or line for the relative resistance value
@@ -667,7 +667,7 @@ namespace Fenreza {
             double soc50 = ResPctAtSOC(50, resSlope, deltaRes, cornerSOC, 0);
             double ofstRes = 100 - soc50;
             for (xPixel = 0; xPixel < ResVsSocGraphWidth; xPixel++) {
-                a_SOC = 0 + 1.0 * xPixel * 100 / 293;
+                a_SOC = 0 + 1.0 * xPixel * 100 / ResVsSocGraphWidth;
                 aRes = ResPctAtSOC(a_SOC, resSlope, deltaRes, cornerSOC, ofstRes);
                         // % of nominal resistance
                         // plot either dot or line for the relative resistance value
@@ -728,7 +728,7 @@ namespace Fenreza {
             prevYPixel = -1;
             Bitmap plotImg = new Bitmap(ocvCoeffPixBox.Width - 4, ocvCoeffPixBox.Height - 4);
             ShowImage(ocvCoeffPixBox, plotImg);
-            int graphWidth = 302, graphHeight = 199;
+            int graphWidth = OcvCoeffGraphWidth, graphHeight = 199;
             // The loop starts one pixel left of 0 % so the first drawn column already joins a
             // previous point.
             for (xPixel = -1; xPixel <= OcvCoeffGraphWidth;xPixel++) {
@@ -747,7 +747,7 @@ namespace Fenreza {
                 yPixelBtm = Math.Max(prevYPixel, yPixel); // the two
                 for (plotRow = yPixelTop; plotRow <= yPixelBtm; plotRow++) {
                     if (plotRow <= OcvCoeffGraphBottom &
-                        plotRow > Rev220NoOfXtraVarByts) {
+                        plotRow > 12) {
                         plotImg.SetPixel(plotCol, plotRow, Color.Blue);
                     }
                 }
@@ -777,7 +777,7 @@ namespace Fenreza {
                 sourceCurr1stByteCmbBox.SelectedIndex = 6;
                 sourceCurrFormatCmbBox.SelectedIndex = 1;
                 sourceCurrMsgOfstBox.Text = "0";
-                sourceCurrMsgUnitsBox.Text = CanCstMsItm8;
+                sourceCurrMsgUnitsBox.Text = "10";
                 sourceCurrRevChkBox.Checked = true;
                 srcCurrSnsrInCmbBox.SelectedIndex = 0;
                 break;
@@ -792,7 +792,7 @@ namespace Fenreza {
                 sourceCurrMsgUnitsBox.Text = "700";
                 sourceCurrRevChkBox.Checked = true;
                 srcCurrSnsrInCmbBox.SelectedIndex = 0;
-                sourceCurGainBox.Text = CellVBalMin;
+                sourceCurGainBox.Text = "50";
                 break;
             case 4:
                 // fill in current input parameters
@@ -841,7 +841,7 @@ namespace Fenreza {
         private void CellTempGraphSelected(object sender, EventArgs e) {
             graphParameter = GraphParameter.CellTempGraph;
             ChangeGraphParameter(" ¬\u0081C", "F0",
-                                 -30, 70);
+                                 GraphMinTemp, 70);
         }
         private void CellResGraphSelected(object sender, EventArgs e) {
             graphParameter = GraphParameter.CellResGraph;
@@ -932,7 +932,7 @@ namespace Fenreza {
                                                      EventArgs e) {
             string minPsblVal = "0";
             string maxPsblVal = "100";
-            string normlVal = PackVtgMax2; // init crashes if it's not initialized
+            string normlVal = ""; // init crashes if it's not initialized
             try {
                 // The "|" preset is the midpoint of the min and max. With 0 and 100, that is 50.
                 normlVal = (

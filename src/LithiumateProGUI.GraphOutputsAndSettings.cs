@@ -277,7 +277,7 @@ namespace Fenreza
                 );
             }
 
-            bool isOn = (outFlags & NoOfUpgradeBytes) != 0;
+            bool isOn = (outFlags & (1 << 7)) != 0;
             // Scales the 8-bit PWM byte to a percentage with integer division. For example, 128
             // gives 50 and 255 gives 99.
             int fanPwmValue = ParseDataInt(variablesBuffer, "6C", 1) * 100 / 256;

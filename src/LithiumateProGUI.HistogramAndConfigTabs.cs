@@ -47,7 +47,7 @@ namespace Fenreza
                         break;
                     case GraphParameter.CellTempGraph:
                         // Raw 153 gives 153 - 128 = 25 degC.
-                        cellVoltage = cellVal -128;     // -128 is because cellval is degC + 128
+                        cellVoltage = cellVal - TemperatureOffset;     // cellVal is degC + 128
                         break;
                     case GraphParameter.CellResGraph:
                         // Resistance is in tenths of a milliohm, e.g. raw 37 gives 3.7.
@@ -100,10 +100,10 @@ namespace Fenreza
                             if (toolTipString != "") toolTipString += ", ";
                             cNo++;
                             totalCells++;
-                            // Inserts a line break after every UpgradeTxPause cell numbers so a
+                            // Inserts a line break after every 10 cell numbers so a
                             // large group does not make a single very wide tooltip line; the
                             // counter resets after each break.
-                            if (cNo == UpgradeTxPause)
+                            if (cNo == 10)
                             {
                                 toolTipString += "\n";
                                 cNo = 0;
@@ -120,7 +120,7 @@ namespace Fenreza
                                 histVtgStr = FormatIntCellVoltage(cellVal);
                                 break;
                             case GraphParameter.CellTempGraph:
-                                histVtgStr = (cellVal - NoOfUpgradeBytes).ToString() + " ¬\u0081C";
+                                histVtgStr = (cellVal - TemperatureOffset).ToString() + " ¬\u0081C";
                                 break;
                             case GraphParameter.CellResGraph:
                                 histVtgStr = ScaleConvertFormatIntToStr(cellVal, 1) + " mŒ©";
@@ -159,7 +159,7 @@ namespace Fenreza
                                 // Temperature maps GraphMinTemp to the bottom and a 100 degree
                                 // span over the 255 px height; the integer multiply is done before
                                 // the divide so small steps are not lost.
-                                bar.Top = (255 - (255 * ((cellVal - NoOfUpgradeBytes) - GraphMinTemp) / 100));
+                                bar.Top = (255 - (255 * ((cellVal - TemperatureOffset) - GraphMinTemp) / 100));
                                 // The sign of this reading selects charge limits when negative and
                                 // discharge limits otherwise.
                                 int chgCurr = ParseDataCurInt(variablesBuffer, "28");
@@ -167,7 +167,7 @@ namespace Fenreza
                                 int highTemp = chgCurr < 0 ? chgTempHigh : dchTempHigh;
                                 int lowTemp = chgCurr < 0 ? chgTempLow : dchTempLow;
                                 int minTemp = chgCurr < 0 ? chgTempMin : dchTempMin;
-                                int degC = cellVal - NoOfUpgradeBytes;
+                                int degC = cellVal - TemperatureOffset;
                                 bar.BackColor = degC > maxTemp | degC < minTemp ? FaultBackColor : degC > highTemp | degC < lowTemp ? WarningBackColor : OkBackColor;
                                 break;
                             default:
@@ -214,13 +214,13 @@ namespace Fenreza
                             bar.BackColor = cellVal > vCellMax | cellVal < vCellMin ? FaultBackColor : cellVal > vCellHigh | cellVal < vCellLow ? WarningBackColor : OkBackColor;
                             break;
                         case GraphParameter.CellTempGraph:
-                            bar.Top = (255 - (255 * ((cellVal - NoOfUpgradeBytes) - GraphMinTemp) / 100));
+                            bar.Top = (255 - (255 * ((cellVal - TemperatureOffset) - GraphMinTemp) / 100));
                             int chgCurr = ParseDataCurInt(variablesBuffer, "28");
                             int maxTemp = chgCurr < 0 ? chgTempMax : dchTempMax;
                             int highTemp = chgCurr < 0 ? chgTempHigh : dchTempHigh;
                             int lowTemp = chgCurr < 0 ? chgTempLow : dchTempLow;
                             int minTemp = chgCurr < 0 ? chgTempMin : dchTempMin;
-                            int degC = cellVal - NoOfUpgradeBytes;
+                            int degC = cellVal - TemperatureOffset;
                             bar.BackColor = degC > maxTemp | degC < minTemp ? FaultBackColor : degC > highTemp | degC < lowTemp ? WarningBackColor : OkBackColor;
                             break;
                         default:
@@ -239,7 +239,7 @@ namespace Fenreza
                             toolTipString += FormatIntCellVoltage(cellVal);
                             break;
                         case GraphParameter.CellTempGraph:
-                            toolTipString += (cellVal - NoOfUpgradeBytes).ToString() + " ¬\u0081C";
+                            toolTipString += (cellVal - TemperatureOffset).ToString() + " ¬\u0081C";
                             break;
                         case GraphParameter.CellResGraph:
                             toolTipString += ScaleConvertFormatIntToStr(cellVal, 1) + " mŒ©";
@@ -405,16 +405,16 @@ namespace Fenreza
 
             // Temperature limits are stored with an offset and converted here to degC so they
             // compare directly with degC in the histogram.
-            chgTempHigh = ParseDataInt(configurationBuffer, ChgTmpHi, 1) - NoOfUpgradeBytes;
-            chgTempLow = ParseDataInt(configurationBuffer, ChgTmpLow, 1) - NoOfUpgradeBytes;
-            chgTempMax = ParseDataInt(configurationBuffer, ChgTmpMax, 1) - NoOfUpgradeBytes;
-            chgTempMin = ParseDataInt(configurationBuffer, "72", 1) - NoOfUpgradeBytes;
+            chgTempHigh = ParseDataInt(configurationBuffer, ChgTmpHi, 1) - TemperatureOffset;
+            chgTempLow = ParseDataInt(configurationBuffer, ChgTmpLow, 1) - TemperatureOffset;
+            chgTempMax = ParseDataInt(configurationBuffer, ChgTmpMax, 1) - TemperatureOffset;
+            chgTempMin = ParseDataInt(configurationBuffer, "72", 1) - TemperatureOffset;
             chgContCurr2 = ParseDataInt(configurationBuffer, ContCCL2, 2);
             dchContCurr2 = ParseDataInt(configurationBuffer, ContDCL2, 2);
-            dchTempHigh = ParseDataInt(configurationBuffer, DchTmpHi, 1) - NoOfUpgradeBytes;
-            dchTempLow = ParseDataInt(configurationBuffer, DchTmpLow, 1) - NoOfUpgradeBytes;
-            dchTempMax = ParseDataInt(configurationBuffer, DchTmpMax, 1) - NoOfUpgradeBytes;
-            dchTempMin = ParseDataInt(configurationBuffer, DchTmpMin, 1) - NoOfUpgradeBytes;
+            dchTempHigh = ParseDataInt(configurationBuffer, DchTmpHi, 1) - TemperatureOffset;
+            dchTempLow = ParseDataInt(configurationBuffer, DchTmpLow, 1) - TemperatureOffset;
+            dchTempMax = ParseDataInt(configurationBuffer, DchTmpMax, 1) - TemperatureOffset;
+            dchTempMin = ParseDataInt(configurationBuffer, DchTmpMin, 1) - TemperatureOffset;
             chgPeakCurr2 = ParseDataInt(configurationBuffer, PeakCCL2, 2);
             dchPeakCurr2 = ParseDataInt(configurationBuffer, PeakDCL2, 2);
             // The stored byte counts units of 256 seconds, e.g. 14 gives 3584 s, shown as 00:59.
@@ -457,7 +457,7 @@ namespace Fenreza
             resVsSocCornerSlider.Value = Math.Min(resVsSocCornerSlider.Maximum, ParseDataInt(configurationBuffer, ResVsSocCorner, 1) / 2);
             resVsSocDltResSlider.Value = Math.Min(resVsSocDltResSlider.Maximum, ParseDataInt(configurationBuffer, ResVsSocDltRes, 1));
             resVsTempSlopeSlider.Value = Math.Min(resVsTempSlopeSlider.Maximum, ParseDataInt(configurationBuffer, ResVsTempSlope, 1));
-            resVsTempCornerSlider.Value = Math.Min(resVsTempCornerSlider.Maximum, Math.Max(resVsTempCornerSlider.Minimum, ParseDataInt(configurationBuffer, ResVsTempCorner, 1) - NoOfUpgradeBytes));
+            resVsTempCornerSlider.Value = Math.Min(resVsTempCornerSlider.Maximum, Math.Max(resVsTempCornerSlider.Minimum, ParseDataInt(configurationBuffer, ResVsTempCorner, 1) - TemperatureOffset));
             resVsTempDltResSlider.Value = Math.Min(resVsTempDltResSlider.Maximum, ParseDataInt(configurationBuffer, ResVsTempDltRes, 1));
 
             int tmpInt;

@@ -42,7 +42,7 @@ namespace Fenreza
 
                 // The remainder of the status code is the number of cells the bank reported. It is
                 // only kept for working boards; every error branch sets it back to 0.
-                newLocalAssignID = bankStatusCode % NoOfUpgradeBytes;
+                newLocalAssignID = bankStatusCode % 128;
 
                 // Status codes below CC_ID_CommErr mean the board answered, so the seen count is
                 // compared with the configured count.
@@ -602,11 +602,11 @@ namespace Fenreza
 
             // Tipping bucket Pack status pane:
 
-            int packVtgTipMaximum = NomTemperature; // Variable tip zone that is different for different sized packs.
-            // Pack-voltage tip span grows in steps with pack size: 50 from Rev220NoOfXtraVarByts
+            int packVtgTipMaximum = 25; // Variable tip zone that is different for different sized packs.
+            // Pack-voltage tip span grows in steps with pack size: 50 from 12
             // cells, then 100, 250 and 500 at 23, 46 and 114 cells. The later tests override the
             // earlier ones.
-            if (noOfSeriesCells >= Rev220NoOfXtraVarByts)
+            if (noOfSeriesCells >= 12)
             {
                 packVtgTipMaximum = 50;
             }

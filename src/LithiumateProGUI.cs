@@ -114,9 +114,9 @@ namespace Fenreza {
         private GraphParameter graphParameter = GraphParameter.CellVtgGraph;
 
         private Dictionary<GraphParameter, char> GetGraphDataChars = new Dictionary<GraphParameter, char>() {
-            { GraphParameter.CellVtgGraph, 'v' },
-            { GraphParameter.CellTempGraph, 't' },
-            { GraphParameter.CellResGraph, 'r' } };
+            { GraphParameter.CellVtgGraph, GetVtgsChar },
+            { GraphParameter.CellTempGraph, GetTempChar },
+            { GraphParameter.CellResGraph, GetResChar } };
 
         /// <summary>
         /// Index 0 is empty, so the list can be indexed directly by the cause code.
@@ -466,10 +466,10 @@ namespace Fenreza {
 
         //  position in bytes
         private string ParseDataTempStr(string buffStr, string dataPosition) {
-            // The byte is read as unsigned and then reduced by NoOfUpgradeBytes, so the range that
+            // The byte is read as unsigned and then reduced by TemperatureOffset, so the range that
             // can be shown depends on that constant. StuffDataTempStr adds the same constant back,
             // and the two must change together.
-            return (ParseDataInt(buffStr, dataPosition, 1) - NoOfUpgradeBytes).ToString();
+            return (ParseDataInt(buffStr, dataPosition, 1) - TemperatureOffset).ToString();
         }
 
         //  position in bytes
@@ -623,9 +623,9 @@ namespace Fenreza {
         //  position in bytes, not chars
         private void StuffDataTempStr(ref string buffStr, string theTemper, string dataPosition) {
             if (!int.TryParse(theTemper, out int theRawByte)) theRawByte = 0;
-            // This is the inverse of ParseDataTempStr: the same NoOfUpgradeBytes offset is added
+            // This is the inverse of ParseDataTempStr: the same TemperatureOffset is added
             // before the value is written as one byte.
-            StuffDataInt(ref buffStr, theRawByte + NoOfUpgradeBytes, dataPosition, 1);
+            StuffDataInt(ref buffStr, theRawByte + TemperatureOffset, dataPosition, 1);
         }
 
         private string ConvByteToHexASCII(int byteVal) {
