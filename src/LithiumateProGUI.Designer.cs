@@ -154,7 +154,7 @@ namespace Fenreza {
         private NumericUpDown nudLength, nudIdFrom, nudIdTo;
         private ListBox lbxInfo;
         private System.Windows.Forms.Timer bmsCommTmr, bmsRxTmr, flashTmr, oneSecondTmr, tmrRead, tmrDisplay;
-        private SaveFileDialog captureDatatFileDialog, saveConfigFileDialog;
+        private SaveFileDialog captureDataFileDialog, saveConfigFileDialog;
         private OpenFileDialog openConfigFileDialog, openUpgrFileDialog;
 
         private void InitializeComponent() {
@@ -164,7 +164,7 @@ namespace Fenreza {
             ClientSize = new Size(1000, 690);
             Name = "LithiumateProGUI";
             Text = "BMS monitor and configuration";
-            Load += LithiumateGUI_Load;
+            Load += LithiumateProGUI_Load;
             FormClosing += ShutDownApp;
             mainMenu = new MenuStrip();
             mainMenu.Name = "mainMenu";
@@ -1946,8 +1946,8 @@ namespace Fenreza {
             tmrDisplay.Interval = 100;
             tmrDisplay.Tick += canDisplayTmrTick;
             tmrDisplay.Enabled = true;
-            captureDatatFileDialog = new SaveFileDialog();
-            captureDatatFileDialog.Filter = "Capture files (*.txt)|*.txt|All files (*.*)|*.*";
+            captureDataFileDialog = new SaveFileDialog();
+            captureDataFileDialog.Filter = "Capture files (*.txt)|*.txt|All files (*.*)|*.*";
             saveConfigFileDialog = new SaveFileDialog();
             saveConfigFileDialog.Filter = "Settings files (*.cfg)|*.cfg|All files (*.*)|*.*";
             openConfigFileDialog = new OpenFileDialog();

@@ -16,8 +16,8 @@ namespace Fenreza {
         #region mnuEventHandlers
 
         private void CaptureDataFileMenuClick(object sender, EventArgs e) {
-            if (captureDatatFileDialog.ShowDialog() != DialogResult.Cancel) {
-                captureFilePath = captureDatatFileDialog.FileName;
+            if (captureDataFileDialog.ShowDialog() != DialogResult.Cancel) {
+                captureFilePath = captureDataFileDialog.FileName;
                 capturePointNo = 0;
                 string captureHeader = DataCaptureHeader;
                 // Converts the internal cell index i (0-based, counted from the most positive end)
@@ -185,31 +185,31 @@ namespace Fenreza {
                 if (openUpgrFileDialog.ShowDialog() != DialogResult.Cancel) {
                     #region ReadUpgradeFile
                     TextReader tr = new StreamReader(openUpgrFileDialog.FileName);
-                    int bl = 0;
-                    string pl = "";
-                    string ad = "";
+                    int blockCount = 0;
+                    string upgradeLine = "";
+                    string address = "";
 
                     string upgradeErr = "";
                     try {
                         for (; ; ) {
-                            pl = tr.ReadLine();
-                            if (pl == UpgradeLastLine) {
+                            upgradeLine = tr.ReadLine();
+                            if (upgradeLine == UpgradeLastLine) {
                                 break;
-                            } else if (pl == null || pl.Length != UpgradeFileLineLength) {
+                            } else if (upgradeLine == null || upgradeLine.Length != UpgradeFileLineLength) {
                                 upgradeErr = "Wrong lenght";
                                 break;
-                            } else if (pl.Substring(0, UpgradeLinePreamble.Length) != UpgradeLinePreamble) {
+                            } else if (upgradeLine.Substring(0, UpgradeLinePreamble.Length) != UpgradeLinePreamble) {
                                 upgradeErr = "Wrong preamble";
                                 break;
                             } else {
-                                pl = pl.Substring(1); // strip off the ':'
+                                upgradeLine = upgradeLine.Substring(1); // strip off the ':'
                             }
-                            if (!System.Text.RegularExpressions.Regex.IsMatch(pl,
+                            if (!System.Text.RegularExpressions.Regex.IsMatch(upgradeLine,
                                 @"\A\b[0-9a-fA-F]+\b\Z")) {
                                 upgradeErr = "Not hex";
                                 break;
                             }
-                            if (pl.Substring(UpgradeLineTypeStart,
+                            if (upgradeLine.Substring(UpgradeLineTypeStart,
                                 UpgradeLineType.Length) != UpgradeLineType) {
                                 upgradeErr = "Not 00 type";
                                 break;
@@ -218,8 +218,8 @@ namespace Fenreza {
                             // A valid record makes the low 8 bits of the sum zero, so a line with
                             // bytes 0x10 and 0xF0 sums to 0x100 and passes.
                             int checkSum = 0;
-                            for (int i = 0; i < pl.Length / 2; i++) {
-                                checkSum += ParseDataIntInt(pl, i * 2, 1);
+                            for (int i = 0; i < upgradeLine.Length / 2; i++) {
+                                checkSum += ParseDataIntInt(upgradeLine, i * 2, 1);
                             }
                             if ((checkSum & 0xFF) != 0x00) {
                                 upgradeErr = "Checksum error";
@@ -227,17 +227,17 @@ namespace Fenreza {
                             }
                             // Each stored block is the address field followed by the data bytes, with
                             // the record type and the two-character checksum removed.
-                            ad = pl.Substring(UpgradeLineAddressStart,
+                            address = upgradeLine.Substring(UpgradeLineAddressStart,
                                               UpgradeFileAddressLength);
-                            pl = pl.Substring(UpgradeLineAddressStart +
+                            upgradeLine = upgradeLine.Substring(UpgradeLineAddressStart +
                                 UpgradeFileAddressLength + UpgradeLineType.Length);
-                            pl = pl.Substring(0, pl.Length - 2); // strip off the two character checksum
-                            pl = ad + pl;
-                            // upgradeBuffer must have room for every data line in the file. bl counts
+                            upgradeLine = upgradeLine.Substring(0, upgradeLine.Length - 2); // strip off the two character checksum
+                            upgradeLine = address + upgradeLine;
+                            // upgradeBuffer must have room for every data line in the file. blockCount counts
                             // lines stored and becomes noOfUpgradeBlocks.
-                            upgradeBuffer[bl] = pl;
-                            upgradeTextArea.Text += pl + "\n";
-                            bl++;
+                            upgradeBuffer[blockCount] = upgradeLine;
+                            upgradeTextArea.Text += upgradeLine + "\n";
+                            blockCount++;
                         } // for
                     } finally {
                         tr.Close();
@@ -247,7 +247,7 @@ namespace Fenreza {
                     // anywhere rejects the file, though lines before it were already echoed to
                     // upgradeTextArea.
                     if (upgradeErr == "") {
-                        noOfUpgradeBlocks = bl;
+                        noOfUpgradeBlocks = blockCount;
                         upgradeBlockNo = 0;
                         // commToBmsState is set directly rather than through nextCommToBmsState,
                         // so the upgrade sequence starts before the modal UpgradeDialog opens.
@@ -421,24 +421,24 @@ namespace Fenreza {
         }
         /// <summary>
         /// The CAN ID is read as hex and must lie in 0 to 0x7FF, the 11-bit standard identifier
-        /// range. Here wasOOB is true when the value is acceptable. A parse failure or an
+        /// range. Here isInRange is true when the value is acceptable. A parse failure or an
         /// out-of-range value clears the box. An empty box is accepted as it is.
         /// </summary>
         private void CanIdValidating(object sender, EventArgs e) {
             TextBox tbox = (TextBox)sender;
             int canIdVal = 0;
-            bool wasOOB = true;
+            bool isInRange = true;
             string boxText = tbox.Text;
             if (boxText != "") {
             // let's see it's within range
                 try {
                     canIdVal = Convert.ToInt16(boxText, 16);
                 } catch {
-                    wasOOB = false;
+                    isInRange = false;
                 }
                 if (canIdVal < 0 | canIdVal > 2047)
-                    wasOOB = false;
-                if (!wasOOB) {
+                    isInRange = false;
+                if (!isInRange) {
                     MessageBox.Show(this, CAN_ID_WasLimited,
                         ParameterWasLimitedTitle, MessageBoxButtons.OK);
                     tbox.Text = "";
@@ -641,10 +641,10 @@ namespace Fenreza {
             // (corner − T). Far above the corner it approaches 0. At the corner it equals
             // deltaRes. For example, with slope 2, corner 0, delta 10 and T = -40, mid is 40 and
             // the result is sqrt(1600 + 100) + 40 ≈ 81.2.
-            double tembMid = resSlope * (cornerTemp - aTemp) / 2; // 2x, because 
+            double tempMid = resSlope * (cornerTemp - aTemp) / 2; // 2x, because 
                                   // slope numbers are defined as res. change per 1 deg. C. at 25 deg.C
-            return ofstRes + Math.Sqrt(tembMid * tembMid + deltaRes * deltaRes) +
-                   tembMid;
+            return ofstRes + Math.Sqrt(tempMid * tempMid + deltaRes * deltaRes) +
+                   tempMid;
         }
         private void ResVsSocChanged(object sender, EventArgs e) {
             int cornerSOC;

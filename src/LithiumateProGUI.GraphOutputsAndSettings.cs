@@ -292,18 +292,18 @@ namespace Fenreza
             // The SOC analog output is scaled against 200, while the CCL and DCL outputs use 255.
             // Each output has its own reverse bit in byte "3B" (4, 2 and 3).
             int socScaled = ParseDataInt(variablesBuffer, "0E", 1);
-            bool reverseLightMode = ParseDataBool(configurationBuffer, "3B", 4);
-            socOutLbl.Text = FormatAnlgOutVoltage(socScaled, 200, reverseLightMode) + " V";
+            bool reverseOutput = ParseDataBool(configurationBuffer, "3B", 4);
+            socOutLbl.Text = FormatAnlgOutVoltage(socScaled, 200, reverseOutput) + " V";
             socVtgOutBox.Text = socOutLbl.Text;
 
             int cclScaled = ParseDataInt(variablesBuffer, "0B", 1);
-            reverseLightMode = ParseDataBool(configurationBuffer, "3B", 2);
-            cclOutLbl.Text = FormatAnlgOutVoltage(cclScaled, 255, reverseLightMode) + " V";
+            reverseOutput = ParseDataBool(configurationBuffer, "3B", 2);
+            cclOutLbl.Text = FormatAnlgOutVoltage(cclScaled, 255, reverseOutput) + " V";
             cclVtgOutBox.Text = cclOutLbl.Text;
 
             int dclScaled = ParseDataInt(variablesBuffer, "0C", 1);
-            reverseLightMode = ParseDataBool(configurationBuffer, "3B", 3);
-            dclOutLbl.Text = FormatAnlgOutVoltage(dclScaled, 255, reverseLightMode) + " V";
+            reverseOutput = ParseDataBool(configurationBuffer, "3B", 3);
+            dclOutLbl.Text = FormatAnlgOutVoltage(dclScaled, 255, reverseOutput) + " V";
             dclVtgOutBox.Text = dclOutLbl.Text;
 
         }

@@ -23,14 +23,14 @@ namespace Fenreza
             int tranCellNo;
             // Read before any bar is placed because noCells, and so the length of histogramData
             // this method consumes, depends on it.
-            int upgradeVmax = ParseDataInt(variablesBuffer, "71", 1);
+            int globTimeBase = ParseDataInt(variablesBuffer, "71", 1);
             // On the newer firmware level the drawn count is series cells times the byte read from
             // key "71" of the variables buffer; otherwise it is the series cell count alone. Every
             // later loop and width division uses this count.
-            int noCells = swrRevLevel226 ? noOfSeriesCells * upgradeVmax : noOfSeriesCells;
+            int noCells = swrRevLevel226 ? noOfSeriesCells * globTimeBase : noOfSeriesCells;
             Hashtable histHash = new Hashtable();
             List<int> keyList = new List<int>();
-            double cellVoltage = 0;
+            double scaledValue = 0;
             cellValues = "";
             for (int histLoopCount = 0; histLoopCount < noCells; histLoopCount++)
             {
@@ -43,20 +43,20 @@ namespace Fenreza
                     case GraphParameter.CellVtgGraph:
                         // Voltage scale is 2 V plus 10 mV per count, e.g. raw 215 gives 2 + 2.15 =
                         // 4.15 V.
-                        cellVoltage = 2 + ((float)cellVal * 0.01);
+                        scaledValue = 2 + ((float)cellVal * 0.01);
                         break;
                     case GraphParameter.CellTempGraph:
                         // Raw 153 gives 153 - 128 = 25 degC.
-                        cellVoltage = cellVal - TemperatureOffset;     // cellVal is degC + 128
+                        scaledValue = cellVal - TemperatureOffset;     // cellVal is degC + 128
                         break;
                     case GraphParameter.CellResGraph:
                         // Resistance is in tenths of a milliohm, e.g. raw 37 gives 3.7.
-                        cellVoltage = (float)cellVal / 10;
+                        scaledValue = (float)cellVal / 10;
                         break;
                 }
                 // cellValues ends with a trailing tab after the last cell; readers that split on
                 // tab get one empty trailing field.
-                cellValues = cellValues + cellVoltage.ToString() + '\t';
+                cellValues = cellValues + scaledValue.ToString() + '\t';
                 // Cells that share a raw value are grouped under one key, so the sorted view draws
                 // one bar per distinct value. The key is the raw byte, not the scaled number, so
                 // grouping never suffers from floating point rounding.
@@ -358,12 +358,12 @@ namespace Fenreza
             isolContOnChkBx.Checked = ParseDataBool(configurationBuffer, IsolDetectPrefs, 2);
             isolContOffChkBx.Checked = ParseDataBool(configurationBuffer, IsolDetectPrefs, 3);
             bool isolSrc = ParseDataBool(configurationBuffer, IsolDetectPrefs, 4);
-            bool IsolLod = ParseDataBool(configurationBuffer, IsolDetectPrefs, 5);
+            bool isolLod = ParseDataBool(configurationBuffer, IsolDetectPrefs, 5);
             // Both bits set means all power; if neither is set no radio button is touched, so the
             // previous choice stays shown.
-            if (isolSrc & IsolLod) isolAllPwrRadioBtn.Checked = true;
+            if (isolSrc & isolLod) isolAllPwrRadioBtn.Checked = true;
             else if (isolSrc) isolSrcPwrRadioBtn.Checked = true;
-            else if (IsolLod) isolLodPwrradioBtn.Checked = true;
+            else if (isolLod) isolLodPwrradioBtn.Checked = true;
             isolMultiTestBtn.Checked = ParseDataBool(configurationBuffer, IsolDetectPrefs, 6);
             isolFaultLatchBtn.Checked = ParseDataBool(configurationBuffer, IsolDetectPrefs, 7);
             reverseCclOutBox.Checked = ParseDataBool(configurationBuffer, "3B", 2);

@@ -20,7 +20,7 @@ namespace Fenreza
             // range across all 16 banks.
             int nextAssignID = cellNumberStartFrom1MenuItem.Checked ? 1 : 0;
 
-            int bankStatusCode, newNoOfCells, newLocalAssignID, firstCellID, lastAssignID;
+            int bankStatusCode, newNoOfCells, newLocalAssignID, bankNo, lastAssignID;
             string newLabelText, newTipText;
             Color newLabelBackColor, newLabelForeColor;
 
@@ -30,15 +30,15 @@ namespace Fenreza
             for (int b = 0; b < 16; b++)
             {
                 // Banks are visited in display order. With the most-negative option on, b=0 reads
-                // bank 15, so both the buffer index and the label name follow firstCellID, not b.
-                firstCellID = b;
-                if (cellNumberStartFromMostNegativeMenuItem.Checked) firstCellID = 15 - b; // counts down from 15 to 0 if ON.
+                // bank 15, so both the buffer index and the label name follow bankNo, not b.
+                bankNo = b;
+                if (cellNumberStartFromMostNegativeMenuItem.Checked) bankNo = 15 - b; // counts down from 15 to 0 if ON.
 
                 // All:
-                bankStatusCode = Convert.ToInt32(variablesBuffer.Substring(2 * (Convert.ToInt32(BankStatus16, 16) + firstCellID), 2), 16);
+                bankStatusCode = Convert.ToInt32(variablesBuffer.Substring(2 * (Convert.ToInt32(BankStatus16, 16) + bankNo), 2), 16);
                 // Configured cell count for this bank: one hex byte (two characters) per bank at
                 // the start of the configuration buffer.
-                newNoOfCells = Convert.ToInt32(configurationBuffer.Substring(2 * firstCellID, 2), 16);
+                newNoOfCells = Convert.ToInt32(configurationBuffer.Substring(2 * bankNo, 2), 16);
 
                 // The remainder of the status code is the number of cells the bank reported. It is
                 // only kept for working boards; every error branch sets it back to 0.
@@ -124,7 +124,7 @@ namespace Fenreza
                     newLabelText = "E";
                 }
 
-                Label statusLbl = GetLabel("bankStatus" + firstCellID.ToString() + "Lbl");
+                Label statusLbl = GetLabel("bankStatus" + bankNo.ToString() + "Lbl");
                 statusLbl.Text = newLabelText;
 
                 // Example: nextAssignID 1 with 8 cells gives "1~8" and the next bank starts at 9.
@@ -137,7 +137,7 @@ namespace Fenreza
                 if (newNoOfCells == 0) { assignIDstr = "none"; }
                 if (newNoOfCells == 1) { assignIDstr = nextAssignID.ToString(); }
 
-                newTipText = "Bank " + firstCellID + "\nCells #: " + assignIDstr + "\n" + newTipText;
+                newTipText = "Bank " + bankNo + "\nCells #: " + assignIDstr + "\n" + newTipText;
                 nextAssignID = lastAssignID + 1;
 
                 toolTip.SetToolTip(statusLbl, newTipText);
@@ -146,7 +146,7 @@ namespace Fenreza
 
                 // All: (from this point, error statae of the above if's is not important):
 
-                GetTextBox("bankCellsSeen" + firstCellID.ToString() + "Box").Text = newLocalAssignID.ToString();
+                GetTextBox("bankCellsSeen" + bankNo.ToString() + "Box").Text = newLocalAssignID.ToString();
 
                 // This writes the same comm-fault label on each of the 16 passes, so only the
                 // bank-independent flag matters here.
@@ -475,13 +475,13 @@ namespace Fenreza
 
             // Tipping bucket Cell status graph lines:
 
-            int tempTipDivisor = ParseDataCurInt(variablesBuffer, "28");
+            int packCurrent = ParseDataCurInt(variablesBuffer, "28");
             // The sign of the pack current selects the limit set. A negative value uses the charge
             // limits, and zero or positive uses the discharge limits.
-            int cellTempMaxLine = tempTipDivisor < 0 ? chgTempMax : dchTempMax;
-            int cellTempHighLine = tempTipDivisor < 0 ? chgTempHigh : dchTempHigh;
-            int cellLowLine = tempTipDivisor < 0 ? chgTempLow : dchTempLow;
-            int cellMinLine = tempTipDivisor < 0 ? chgTempMin : dchTempMin;
+            int cellTempMaxLine = packCurrent < 0 ? chgTempMax : dchTempMax;
+            int cellTempHighLine = packCurrent < 0 ? chgTempHigh : dchTempHigh;
+            int cellLowLine = packCurrent < 0 ? chgTempLow : dchTempLow;
+            int cellMinLine = packCurrent < 0 ? chgTempMin : dchTempMin;
 
             // The temperature meter spans 120 degrees down from TempMeterMax.
             pnlTempMaxLine.Top = pnlTempMeter.Height * (TempMeterMax - cellTempMaxLine) / 120;
@@ -697,11 +697,11 @@ namespace Fenreza
 
             if (swrRevLevel220)
             {
-                int PCKsol = ParseDataInt(variablesBuffer, "72", 1);
+                int isolationState = ParseDataInt(variablesBuffer, "72", 1);
                 // A 72 value of 0 falls back to the isolation warning flag. Any other value is
                 // looked up in IsolationStates.
-                if (PCKsol == 0) UpdateStatusLabelWFlags(isoFltLbl, false, ParseDataBool(variablesBuffer, WarningFlags, (int)WrnFlgBit.iso)); 
-                else isoFltLbl.Text = GetStringFromTable(IsolationStates, PCKsol); // (<0 error code, 0 none, >0 banks in a code).
+                if (isolationState == 0) UpdateStatusLabelWFlags(isoFltLbl, false, ParseDataBool(variablesBuffer, WarningFlags, (int)WrnFlgBit.iso)); 
+                else isoFltLbl.Text = GetStringFromTable(IsolationStates, isolationState); // (<0 error code, 0 none, >0 banks in a code).
             }
             else
             {
@@ -718,7 +718,7 @@ namespace Fenreza
 
             // Main tipping bucket Power readout:
 
-            int OutPower = pckReading * tempTipDivisor / 100;
+            int OutPower = pckReading * packCurrent / 100;
 
             packPowerBox.Text = (OutPower / 1000.0f).ToString("F1");
 
@@ -728,16 +728,16 @@ namespace Fenreza
             {
                 // Peak mode holds the largest signed current, so a charge current (negative) never
                 // replaces a discharge peak.
-                if (tempTipDivisor > peakMaxDchCurr) peakMaxDchCurr = tempTipDivisor;
+                if (packCurrent > peakMaxDchCurr) peakMaxDchCurr = packCurrent;
 
-                tempTipDivisor = peakMaxDchCurr;
+                packCurrent = peakMaxDchCurr;
             }
             else
             {
                 peakMaxDchCurr = 0;
             }
 
-            packCurrBox.Text = (tempTipDivisor / 10.0f).ToString("F1");
+            packCurrBox.Text = (packCurrent / 10.0f).ToString("F1");
 
             short tippingSpan = (short)Convert.ToInt16(pckCurLbl10.Text);
 
@@ -747,14 +747,14 @@ namespace Fenreza
             // extra /10. Equal label values would divide by zero.
             float tippingScaler = pnlCurrMeter.Height / (float)(tippingSpan - tippingBucket0) / 10.0f;
 
-            pckCurMeterBarPnl.Height = (int)(Math.Abs(tempTipDivisor) * tippingScaler);                                             // Calculates meter height.
+            pckCurMeterBarPnl.Height = (int)(Math.Abs(packCurrent) * tippingScaler);                                             // Calculates meter height.
 
             // Positive current grows upward from the zero line and negative current grows
             // downward.
-            pckCurMeterBarPnl.Top = tempTipDivisor >= 0 ? pckCurMeterZeroLinePnl.Top - pckCurMeterBarPnl.Height :                    // Calculates Position for
+            pckCurMeterBarPnl.Top = packCurrent >= 0 ? pckCurMeterZeroLinePnl.Top - pckCurMeterBarPnl.Height :                    // Calculates Position for
                                                           pckCurMeterZeroLinePnl.Top;                                               // Positive and Negative Numbers.
 
-            prevPckCurPt = PlotSegment(prevPckCurPt, tempTipDivisor >= 0 ? pckCurMeterBarPnl.Top : pckCurMeterBarPnl.Bottom, plotPckCurColor);
+            prevPckCurPt = PlotSegment(prevPckCurPt, packCurrent >= 0 ? pckCurMeterBarPnl.Top : pckCurMeterBarPnl.Bottom, plotPckCurColor);
 
             string currInput = "";
             if (loadPower)
@@ -795,7 +795,7 @@ namespace Fenreza
             }
             currSnsInputLbl.Text = currInput;
 
-            float currentReading = tempTipDivisor / 10.0f;
+            float currentReading = packCurrent / 10.0f;
 
             if (middleMeterPowerMenuItem.Checked)
             {
@@ -827,15 +827,15 @@ namespace Fenreza
 
 
 
-            int R_num = ParseDataInt(variablesBuffer, "3E", 3);
-            int R_den = ParseDataInt(variablesBuffer, TotEnergyIn5L, 2);
+            int energyWhole = ParseDataInt(variablesBuffer, "3E", 3);
+            int energyFraction = ParseDataInt(variablesBuffer, TotEnergyIn5L, 2);
             // Energy is a whole part plus a 16-bit fraction. Example: 12 and 32768 give 12.500.
-            double energyReading = R_num + R_den / 65536d;
+            double energyReading = energyWhole + energyFraction / 65536d;
             energyInBox.Text = energyReading.ToString("F3");
 
-            R_num = ParseDataInt(variablesBuffer, TotEnergyOut5, 3);
-            R_den = ParseDataInt(variablesBuffer, "46", 2);
-            energyReading = R_num + R_den / 65536d;
+            energyWhole = ParseDataInt(variablesBuffer, TotEnergyOut5, 3);
+            energyFraction = ParseDataInt(variablesBuffer, "46", 2);
+            energyReading = energyWhole + energyFraction / 65536d;
             energyOutBox.Text = energyReading.ToString("F3");
 
 
@@ -861,27 +861,27 @@ namespace Fenreza
             int tempOrigCauseOfExternLimit = ParseDataInt(variablesBuffer, "39", 1);
             // While service or advanced mode is on, the cause tooltip shows the forced cause
             // instead of the reported code.
-            string CauseCode = anyMenuEnabled ? ForcedCause : GetStringFromTable(TxtLimitCauseList, tempOrigCauseOfExternLimit);
-            toolTip.SetToolTip(cclLimitCauseLbl, CauseCode);
+            string causeText = anyMenuEnabled ? ForcedCause : GetStringFromTable(TxtLimitCauseList, tempOrigCauseOfExternLimit);
+            toolTip.SetToolTip(cclLimitCauseLbl, causeText);
 
             cclVal = 100 * ParseDataInt(variablesBuffer, "0C", 1) / 255;
             dclBox.Text = cclVal.ToString();
             if (!forceDclBox.Focused) forceDclBox.Text = dclBox.Text;
 
             tempOrigCauseOfExternLimit = ParseDataInt(variablesBuffer, "3A", 1);
-            CauseCode = anyMenuEnabled ? ForcedCause : GetStringFromTable(TxtLimitCauseList, tempOrigCauseOfExternLimit);
-            toolTip.SetToolTip(dclLimitCauseLbl, CauseCode);
+            causeText = anyMenuEnabled ? ForcedCause : GetStringFromTable(TxtLimitCauseList, tempOrigCauseOfExternLimit);
+            toolTip.SetToolTip(dclLimitCauseLbl, causeText);
 
 
 
 
 
-            int LoadsOnThreshold = Math.Min(ParseDataInt(variablesBuffer, NoOfLoadsOn, 1), loadsOnProgBar.Maximum);
-            loadsOnProgBar.Value = LoadsOnThreshold;
+            int loadsOn = Math.Min(ParseDataInt(variablesBuffer, NoOfLoadsOn, 1), loadsOnProgBar.Maximum);
+            loadsOnProgBar.Value = loadsOn;
             // Loads-on trace is scaled against the series cell count on a 0..255 plot. A zero
             // count skips plotting and resets the point to 0.
             prevLoadsPt = noOfSeriesCells == 0 ? 0 : PlotSegment(prevLoadsPt,
-                                                                 255 - 255 * LoadsOnThreshold / noOfSeriesCells,
+                                                                 255 - 255 * loadsOn / noOfSeriesCells,
                                                                  plotLoadsColor);
             
 
@@ -909,18 +909,18 @@ namespace Fenreza
             // drops fields whose raw reading is the no-reading value 255, which the temperature
             // text shows as "127".
             monitCellCaptureData = "";
-            string string_rev225 = FormatIntCellVoltage(ParseDataInt(variablesBuffer, "67", 1));
-            monitCellCaptureData += string_rev225 + '\t';
-            if (ParseDataInt(variablesBuffer, "67", 1) != 255) monitoredCellData += string_rev225 + "V ";
+            string monitCellValue = FormatIntCellVoltage(ParseDataInt(variablesBuffer, "67", 1));
+            monitCellCaptureData += monitCellValue + '\t';
+            if (ParseDataInt(variablesBuffer, "67", 1) != 255) monitoredCellData += monitCellValue + "V ";
 
             string tempStr = temperCellsMenuItem.Checked ? "68" : "69";
-            string_rev225 = ParseDataTempStr(variablesBuffer, tempStr);
-            monitCellCaptureData += string_rev225 + '\t';
-            if(string_rev225 != "127") monitoredCellData += string_rev225 + "¬\u0081C ";
+            monitCellValue = ParseDataTempStr(variablesBuffer, tempStr);
+            monitCellCaptureData += monitCellValue + '\t';
+            if(monitCellValue != "127") monitoredCellData += monitCellValue + "¬\u0081C ";
 
-            string_rev225 = ScaleConvertFormatIntToStr(ParseDataInt(variablesBuffer, "6A", 1), 1);
-            monitCellCaptureData += string_rev225 + '\t';
-            if (ParseDataInt(variablesBuffer, "6A", 1) != 255) monitoredCellData += string_rev225 + "mŒ© ";
+            monitCellValue = ScaleConvertFormatIntToStr(ParseDataInt(variablesBuffer, "6A", 1), 1);
+            monitCellCaptureData += monitCellValue + '\t';
+            if (ParseDataInt(variablesBuffer, "6A", 1) != 255) monitoredCellData += monitCellValue + "mŒ© ";
             monitCellDataLbl.Text = monitoredCellData;
 
             int cellBalFlag = ParseDataInt(variablesBuffer, "6B", 1);

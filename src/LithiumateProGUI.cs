@@ -357,7 +357,7 @@ namespace Fenreza {
         //  Form event handlers
         //------------------------------
 
-        private void LithiumateGUI_Load(object sender, EventArgs e) {
+        private void LithiumateProGUI_Load(object sender, EventArgs e) {
 
         }
 

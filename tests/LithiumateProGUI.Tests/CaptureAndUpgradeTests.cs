@@ -16,7 +16,7 @@ namespace LithiumateProGUI.Tests {
                         bms.Connect(form);
                         bms.Poll(form);
                         bms.Poll(form);   // cell voltages
-                        form.Get<SaveFileDialog>("captureDatatFileDialog").FileName = file;
+                        form.Get<SaveFileDialog>("captureDataFileDialog").FileName = file;
                         using (new DialogAnswers(DialogAnswers.Click("Save")))
                             form.Call("CaptureDataFileMenuClick", null, EventArgs.Empty);
                         form.Call("CaptureDataStartMenuClick", null, EventArgs.Empty);
