@@ -104,8 +104,7 @@ namespace Fenreza
 
         private void TerminalKeyPress(object sender, KeyPressEventArgs e)
         {
-            char charToSend = e.KeyChar;
-            TxCharToComPort(charToSend);
+            TxCharToComPort(e.KeyChar);
             e.Handled = true;
             // Typing switches to manual mode and stops the poll timer. Otherwise polling chars
             // would be mixed into the terminal session.
@@ -234,7 +233,7 @@ namespace Fenreza
                     GC.SuppressFinalize(comPortStream);
                     commStatusLbl.Text = "";
                 }
-                catch (Exception except)
+                catch (Exception)
                 {
                     return (false);
                 }
@@ -242,7 +241,7 @@ namespace Fenreza
             return (true);
         }
 
-        private void RxDataFromCommPort(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
+        private void RxDataFromCommPort(object sender, SerialDataReceivedEventArgs e)
         {
             try
             {
@@ -277,7 +276,7 @@ namespace Fenreza
                     receivedChars += (char)rdByte;
                 }
             }
-            catch (Exception rxExcept)
+            catch (Exception)
             {
             }
             // Once any CAN char has arrived, serial data is ignored.
@@ -289,7 +288,6 @@ namespace Fenreza
             rxFromBmsTextArea.AppendText(rxChunk);
             rxBuffer += rxChunk;
             rxLengthBox.Text = rxBuffer.Length.ToString();
-            string rxStr;
             switch (commToBmsState)
             {
                 case CommToBmsState.CheckIfBMS:
@@ -309,8 +307,7 @@ namespace Fenreza
                 case CommToBmsState.UpgradePgm:
                     // During an upgrade, the first char of each chunk is passed to the dialog as
                     // the result.
-                    rxStr = rxChunk.Substring(0, 1);
-                    upgradeDialog.SetResult(rxStr);
+                    upgradeDialog.SetResult(rxChunk.Substring(0, 1));
                     commToBmsState = CommToBmsState.GetConst;
                     break;
 
@@ -394,7 +391,7 @@ namespace Fenreza
                                 commStatusLbl.Text = rxChar.ToString();
                                 // The type byte maps to a letter, so 0 becomes 'A'. Types 'A' and
                                 // 'B' count as HD below.
-                                char bmsType = (char)(ParseDataInt(theMsg, "00", 1) + (int)'A');
+                                char bmsType = (char)(ParseDataInt(theMsg, "00", 1) + 'A');
                                 // The revision is sent in hundredths. Example: 218 becomes "2.18",
                                 // which sets the 2.05 and 2.18 flags.
                                 string swrRevNoStr = (Convert.ToSingle(ParseDataInt(theMsg, "01", 2)) / 100.0f).ToString("F2");
@@ -548,7 +545,7 @@ namespace Fenreza
                             // step. Example: 12 cells with a time base of 4 give 2 × 48 = 96 hex
                             // chars. Earlier revisions send one byte per cell.
                             int expectedMsgLength = 2 * (swrRevLevel226
-                                ? noOfSeriesCells * (int)globTimeBase
+                                ? noOfSeriesCells * globTimeBase
                                 : noOfSeriesCells);
                             if (theMsg.Length == expectedMsgLength)
                             {
@@ -607,7 +604,7 @@ namespace Fenreza
             // lengthen an upgrade.
             if (controlChar != 'V')
             {
-                System.Threading.Thread.Sleep(120);
+                Thread.Sleep(120);
             }
 
             for (int ii = 0; ii < txDataBuffer.Length; ii++)
@@ -640,21 +637,12 @@ namespace Fenreza
         {
             // Only single-byte frames with ID 0x680 are taken. Each one carries one char of the
             // same text stream as the serial link.
-            UInt32 requiredID = System.Convert.ToUInt16("680", 16);
-            if (theMsg.ID != requiredID) return;
-
-            byte requiredLen = 1;
-            if (theMsg.LEN != requiredLen) return;
-
-            byte[] messageDataBytes = theMsg.DATA;
-            byte asciiValue = messageDataBytes[0];
-
-            char receivedChar = (char)asciiValue;
-            string receivedChars = receivedChar.ToString();
+            if (theMsg.ID != 0x680) return;
+            if (theMsg.LEN != 1) return;
 
             // After the first CAN char, RxDataFromCommPort drops serial input.
             canMode = true;
-            RxDataFromCommPort(receivedChars);
+            RxDataFromCommPort(((char)theMsg.DATA[0]).ToString());
         }
 
         #endregion

@@ -361,8 +361,7 @@ namespace Fenreza
 				System.Reflection.BindingFlags private_field = (BindingFlags.NonPublic | BindingFlags.Instance);
 				// A missing field (null from GetField) or a field of another type ends up in the
 				// catch, so callers get null and must check for it.
-				TextBox theTextBox = (TextBox)this.GetType().GetField(textBoxName, private_field).GetValue(this);
-				return theTextBox;
+				return (TextBox)this.GetType().GetField(textBoxName, private_field).GetValue(this);
 			}
 			catch (System.Exception)
 			{
@@ -374,8 +373,7 @@ namespace Fenreza
 			try
 			{
 				System.Reflection.BindingFlags private_field = (BindingFlags.NonPublic | BindingFlags.Instance);
-				ToolStripMenuItem theMenuItem = (ToolStripMenuItem)this.GetType().GetField(menuItemName, private_field).GetValue(this);
-				return theMenuItem;
+				return (ToolStripMenuItem)this.GetType().GetField(menuItemName, private_field).GetValue(this);
 			}
 			catch (System.Exception)
 			{
@@ -387,8 +385,7 @@ namespace Fenreza
 			try
 			{
 				System.Reflection.BindingFlags private_field = (BindingFlags.NonPublic | BindingFlags.Instance);
-				Label theLabel = (Label)this.GetType().GetField(labelName, private_field).GetValue(this);
-				return theLabel;
+				return (Label)this.GetType().GetField(labelName, private_field).GetValue(this);
 			}
 			catch (System.Exception)
 			{
@@ -400,8 +397,7 @@ namespace Fenreza
 			try
 			{
 				System.Reflection.BindingFlags private_field = (BindingFlags.NonPublic | BindingFlags.Instance);
-				Button theButton = (Button)this.GetType().GetField(labelName, private_field).GetValue(this);
-				return theButton;
+				return (Button)this.GetType().GetField(labelName, private_field).GetValue(this);
 			}
 			catch (System.Exception)
 			{

@@ -215,12 +215,12 @@ namespace Fenreza
             openWhenOk = !ParseDataBool(configurationBuffer, Prefs40, 5);
             // The limit-cause tooltip of the matching limit label is reused as the cause text when
             // the output is not OK.
-            UpdateOutCtrl(llimOutLbl, dischargeOkOutForceBtn, boolVar, openWhenOk, LLIM_BoxToolTip, toolTip.GetToolTip(dclLimitCauseLbl as System.Windows.Forms.Control));
+            UpdateOutCtrl(llimOutLbl, dischargeOkOutForceBtn, boolVar, openWhenOk, LLIM_BoxToolTip, toolTip.GetToolTip(dclLimitCauseLbl));
             dischargeOkPixBox.Visible = boolVar;
 
             boolVar = (outFlags & (1 << 5)) == 0;
             openWhenOk = !ParseDataBool(configurationBuffer, Prefs40, 6);
-            UpdateOutCtrl(hlimOutLbl, chargeOkOutForceBtn, boolVar, openWhenOk, HLIM_BoxToolTip, toolTip.GetToolTip(cclLimitCauseLbl as System.Windows.Forms.Control));
+            UpdateOutCtrl(hlimOutLbl, chargeOkOutForceBtn, boolVar, openWhenOk, HLIM_BoxToolTip, toolTip.GetToolTip(cclLimitCauseLbl));
             chargeOkPixBox.Visible = boolVar;
 
 

@@ -43,7 +43,7 @@ namespace Fenreza
                     case GraphParameter.CellVtgGraph:
                         // Voltage scale is 2 V plus 10 mV per count, e.g. raw 215 gives 2 + 2.15 =
                         // 4.15 V.
-                        scaledValue = 2 + ((float)cellVal * 0.01);
+                        scaledValue = 2 + (cellVal * 0.01);
                         break;
                     case GraphParameter.CellTempGraph:
                         // Raw 153 gives 153 - 128 = 25 degC.
@@ -196,14 +196,13 @@ namespace Fenreza
 
                 for (int i = 0; i < noCells; i++)
                 {
-                    int j = i;
-                    bar = barArray[j];
+                    bar = barArray[i];
 
                     // Borders only when each bar gets more than about 5 px of panel width.
                     bar.BorderStyle = noCells < histogramPnl.Width / 5 ? BorderStyle.FixedSingle : BorderStyle.None;
                     // Layout uses the panel width less 4 px; the extra pixel on each width closes
                     // gaps left by integer division so adjacent bars touch.
-                    bar.Left = j * (histogramPnl.Width - 4) / noCells;
+                    bar.Left = i * (histogramPnl.Width - 4) / noCells;
                     bar.Width = ((histogramPnl.Width - 4) / noCells) + 1;
                     // Reparsed here because cellVal from the first loop only holds the last cell.
                     cellVal = Convert.ToInt16(histogramData.Substring(i * 2, 2), 16);
@@ -231,7 +230,7 @@ namespace Fenreza
                     bar.Top = Math.Min(250, bar.Top);
                     // Tooltip shows the transposed cell number so it matches the user's numbering
                     // choice.
-                    tranCellNo = TranposeCellNo(j);
+                    tranCellNo = TranposeCellNo(i);
                     toolTipString = tranCellNo.ToString() + "\n";
                     switch (graphParameter)
                     {       // scale graph values: ~ 200 - 255 for cell voltage, 0-19uA¬¨¬ï res to change when default cct sense is used with 2uA Isense (temp is degC)
@@ -256,7 +255,7 @@ namespace Fenreza
         /// </summary>
         private void UpdNoOfHistogBars(int noOfBarsNeeded)
         {
-            for (int barArrayCount = barArray.Count(); barArrayCount < noOfBarsNeeded; barArrayCount++)
+            for (int barArrayCount = barArray.Count; barArrayCount < noOfBarsNeeded; barArrayCount++)
             {
                 Panel bar = new Panel();
                 histogramPnl.Controls.Add(bar);
@@ -491,7 +490,6 @@ namespace Fenreza
             fanMaxTempBox.Text = ParseDataTempStr(configurationBuffer, FanMaxPwmT);
             fanOnTempBox.Text = ParseDataTempStr(configurationBuffer, FanOnTemp);
 
-            overTemperBox.Text = ParseDataTempStr(configurationBuffer, OverTemper);
             overTemperBox.Text = ParseDataTempStr(configurationBuffer, OverTemper);
             // The colour fades from red toward green as the DOD calibration byte rises, e.g. 0 is
             // pure red and 255 pure green.

@@ -358,7 +358,7 @@ namespace Fenreza
                 pnlMaxCellVtgBar.Top = pnlCellVtgMeter.Height * (255 - cellMeterVal) / 255;
                 pnlMaxCellVtgBar.BackColor = cellMeterVal > vCellMax | cellMeterVal < vCellMin ? FaultBackColor :
                                              cellMeterVal > vCellHigh | cellMeterVal < vCellLow ? WarningBackColor : OkBackColor;
-                maxCellVtgBox.Text = FormatIntCellVoltage(cellMeterVal); ;
+                maxCellVtgBox.Text = FormatIntCellVoltage(cellMeterVal);
 
                 prevMaxCellVtgPt = PlotSegment(prevMaxCellVtgPt, 255 - cellMeterVal, plotCellVtgColor);
             }
@@ -676,13 +676,13 @@ namespace Fenreza
 
             // Scale text is whole volts, and the readings are in tenths. That is why the height
             // formula multiplies the minimum by 10 and divides by 10.
-            short tippingBucketMax = (short)Convert.ToInt16(pckVtgLbl10.Text);
+            short tippingBucketMax = Convert.ToInt16(pckVtgLbl10.Text);
             if (tippingBucketMax == 0) // Doesn't happen, but if it does, it sets the max to some resonable value for over charge reading.
             {
                 tippingBucketMax = 1000;
             }
 
-            short tippingBucketMin = (short)Convert.ToInt16(pckVtgLbl0.Text);
+            short tippingBucketMin = Convert.ToInt16(pckVtgLbl0.Text);
             // Example: 600-pixel panel, scale 30..80, reading 550 (55.0 V): 600*(550-300)/50/10 =
             // 300 px. The height stays at least 1 before the division, and the span stays at least
             // 1.
@@ -739,9 +739,9 @@ namespace Fenreza
 
             packCurrBox.Text = (packCurrent / 10.0f).ToString("F1");
 
-            short tippingSpan = (short)Convert.ToInt16(pckCurLbl10.Text);
+            short tippingSpan = Convert.ToInt16(pckCurLbl10.Text);
 
-            short tippingBucket0 = (short)Convert.ToInt16(pckCurLbl0.Text);
+            short tippingBucket0 = Convert.ToInt16(pckCurLbl0.Text);
 
             // Pixels per tenth of an amp. The current scale labels are in whole amps, hence the
             // extra /10. Equal label values would divide by zero.

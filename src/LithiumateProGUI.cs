@@ -57,7 +57,7 @@ namespace Fenreza {
             tabCtrlTest.SelectedIndex = savedSettings.SelectedTestTab;
             if (savedSettings.PortName == "") {
                 savedSettings.PortName = NoneStr;
-            };
+            }
 
             serialComPort.PortName = savedSettings.PortName;
             SelectMenuText(sourceCurrentMeterMenuItem, savedSettings.SourceCurrentMeterRange);
@@ -375,11 +375,10 @@ namespace Fenreza {
             // If the buffer is too short, for example because a reply is incomplete, "0000" is
             // returned instead of throwing, so such fields read as zero.
             if (buffStr.Length >= dataPosit + noOfChars) {
-                string retStr = buffStr.Substring(dataPosit, noOfChars);
-                return retStr;
+                return buffStr.Substring(dataPosit, noOfChars);
             } else {
                 return "0000";
-            };
+            }
         }
 
         //  position in bytes (2 chars), not chars
@@ -395,9 +394,8 @@ namespace Fenreza {
             try {
                 // If the hex text does not parse, the result is 0 and no exception reaches the
                 // caller.
-                int theData = Convert.ToInt32(ParseDataHexStr(buffStr, dataPosition, noOfBytes), 16);
-                return theData;
-            } catch (Exception e) {
+                return Convert.ToInt32(ParseDataHexStr(buffStr, dataPosition, noOfBytes), 16);
+            } catch (Exception) {
                 return 0;
             }
         }
@@ -409,7 +407,7 @@ namespace Fenreza {
                 // byte offset, and it parses into a 16-bit value. Any parse or range failure gives
                 // 0.
                 return Convert.ToInt16(buffStr.Substring(dataPosition, 2 * noOfBytes), 16);
-            } catch (Exception e) {
+            } catch (Exception) {
                 return 0;
             }
         }
@@ -422,7 +420,7 @@ namespace Fenreza {
                 // Character 0 of the byte pair is the high nybble and character 1 is the low one.
                 byteStr = byteStr.Substring(highNybble ? 0 : 1, 1);
                 return Convert.ToInt32(byteStr, 16);
-            } catch (Exception e) {
+            } catch (Exception) {
                 return 0;
             }
         }
@@ -450,8 +448,7 @@ namespace Fenreza {
 
         //  position in bytes
         private string ParseDataStr(string buffStr, string dataPosition, int noOfBytes) {
-            string theData = ParseDataInt(buffStr, dataPosition, noOfBytes).ToString();
-            return theData;
+            return ParseDataInt(buffStr, dataPosition, noOfBytes).ToString();
         }
 
         //  position in nybbles
@@ -479,7 +476,7 @@ namespace Fenreza {
             // is -32768.
             if (theData > 32767) {
                 theData -= 65536;
-            };
+            }
             return theData;
         }
 
@@ -509,7 +506,7 @@ namespace Fenreza {
             float relatedValue = theValue / (float)theRange;
             if (invertedDir) {
                 relatedValue = (1 - relatedValue);
-            };
+            }
             return (5 * relatedValue).ToString("F2");
         }
 
@@ -531,12 +528,12 @@ namespace Fenreza {
 
         private int FormatStrCanID(string strValue) {
             int intValue = 0;
-            try { intValue = Convert.ToInt16(strValue, 16); } catch (Exception e) { };
+            try { intValue = Convert.ToInt16(strValue, 16); } catch (Exception) { }
             // Standard CAN identifiers are 11-bit, so anything outside 0 to 0x7FF, or text that
             // does not parse, becomes 0.
             if ((0 > intValue) | (intValue > 0x7FF)) {
                 intValue = 0;
-            };
+            }
             return intValue;
         }
 
@@ -552,7 +549,7 @@ namespace Fenreza {
                 buffStr = buffStr.Substring(0, dataPosition) +
                           hexVal +
                           buffStr.Substring(dataPosition + (noOfChars * 2));
-            } catch (Exception e) { };
+            } catch (Exception) { }
         }
 
         // position in bytes
@@ -581,13 +578,13 @@ namespace Fenreza {
 
         // position in nybbles, not bytes!
         private void StuffDataIntNybble(ref string buffStr, int intVal, string dataPosition, bool highNybble) {
-            string formattedHex = String.Format("{0:X}", Math.Min(intVal, 15)); ;
+            string formattedHex = String.Format("{0:X}", Math.Min(intVal, 15));
             // Nybble position is two characters per byte, plus 1 for the low nybble. Values above
             // 15 are clamped to "F".
             int dataPosit = 2 * Convert.ToInt16(dataPosition, 16) + (highNybble ? 0 : 1);
             try {
                 buffStr = buffStr.Substring(0, dataPosit) + formattedHex + buffStr.Substring(dataPosit + 1);
-            } catch (Exception e) { };
+            } catch (Exception) { }
         }
 
         // position in bytes, not chars!
@@ -658,7 +655,7 @@ namespace Fenreza {
                 float theVal = negtMax + i * division;
                 Label ctrl = GetLabel("pckCurLbl" + i);
                 ctrl.Text = theVal.ToString();
-            };
+            }
 
             // The meter is symmetric, so the zero line always lands at half the panel height.
             pckCurMeterZeroLinePnl.Top = (pnlCurrMeter.Height * positMax / (positMax-negtMax));
@@ -671,14 +668,14 @@ namespace Fenreza {
                 negtMax *= lastPckVol;
                 positMax *= lastPckVol;
                 unit = "Watt";
-            };
+            }
 
             middleAnalogMeter.SetUnits(unit);
             middleAnalogMeter.SetRange(negtMax, positMax);
 
             if (graphParameter == GraphParameter.PckCurGraph) {
                 ChangeGraphParameter(" A", "F0", negtMax, positMax);
-            };
+            }
         }
 
         private void SetTripMeterRange() {
