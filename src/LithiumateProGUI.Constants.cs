@@ -301,7 +301,7 @@ namespace Fenreza {
         private const string UpgradeWindowsGuiURL = "http://downloads.example/program.html";
 
         //--------------------------
-        //  fields the pieces share
+        //  fields the partial files share
         //--------------------------
 
         private SerialPort serialComPort;

@@ -283,7 +283,7 @@ namespace Fenreza {
         /// after the external fault condition has been fixed.
         /// </summary>
         private void ClearFaultMenuClick(object sender, EventArgs e) {
-            // See COMM_TO_BMS state ClearFault for details.
+            // The SetVars state sends the cleared fault bytes.
             StuffDataInt(ref variablesBuffer, 0, "00", 1);
             StuffDataBool(ref variablesBuffer, false, OutFlags, 0);
             StuffDataBool(ref variablesBuffer, false, "20", 4);

@@ -144,7 +144,7 @@ namespace Fenreza
                 statusLbl.BackColor = newLabelBackColor;
                 statusLbl.ForeColor = newLabelForeColor;
 
-                // All: (from this point, error statae of the above if's is not important):
+                // All: (from this point, error states of the above if's is not important):
 
                 GetTextBox("bankCellsSeen" + bankNo.ToString() + "Box").Text = newLocalAssignID.ToString();
 
@@ -201,7 +201,7 @@ namespace Fenreza
             int numOfCmbnCells = 0;
             int.TryParse(totalCellBoardsConfigdBox.Text, out numOfCmbnCells);
             // The progress bar maximum comes from the configured total text. Unparsable text gives
-            // 0, and line 782 clamps the value to this maximum.
+            // 0, and the loads-on count below is clamped to this maximum.
             loadsOnProgBar.Maximum = numOfCmbnCells;
             sourcePower = ParseDataBool(variablesBuffer, "0A", 0);
             loadPower = ParseDataBool(variablesBuffer, "0A", 1);
@@ -293,7 +293,7 @@ namespace Fenreza
                     {
                         peakMinCellVtg = cellMeterVal;
                         // The cell-number box still holds last pass's number here, because it is
-                        // rewritten only at line 321.
+                        // rewritten only after the max-voltage bar below.
                         peakMinCellVtgNo = minCellVtgNoBox.Text;
                     }
 
@@ -636,8 +636,8 @@ namespace Fenreza
             int index;
             float vCell;
 
-            // Eleven scale labels, 0..10, are written here and read back as text at lines 600 and
-            // 606.
+            // Eleven scale labels, 0..10, are written here and read back as text for the bar below,
+            // by SetCurMeterRange and by PckVtgGraphSelected.
             for (index = 0; index <= 10; index++)
             {
                 vCell = packVtgTipMinimum + index * packVtgTipSteps;
