@@ -5,7 +5,6 @@ using System.Threading;
 using System.IO.Ports;
 using System.Text.RegularExpressions;
 using Peak.Can.Basic;
-using Microsoft.Win32;
 
 namespace Fenreza
 {

@@ -4,9 +4,6 @@ using System.Reflection;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Windows.Forms;
-using System.Linq;
-using System.IO.Ports;
-using System.Runtime.InteropServices;
 using Peak.Can.Basic;
 
 namespace Fenreza

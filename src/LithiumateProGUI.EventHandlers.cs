@@ -3,8 +3,6 @@ using System.IO;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Globalization;
-using System.Resources;
 using System.Diagnostics;
 namespace Fenreza {
     /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace Fenreza
 {

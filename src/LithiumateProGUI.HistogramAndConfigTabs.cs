@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using System.Linq;
-using Fenreza.Properties;
 using System.Collections;
 
 
