@@ -726,11 +726,11 @@ namespace Fenreza {
             prevYPixel = -1;
             Bitmap plotImg = new Bitmap(ocvCoeffPixBox.Width - 4, ocvCoeffPixBox.Height - 4);
             ShowImage(ocvCoeffPixBox, plotImg);
-            int graphWidth = OcvCoeffGraphWidth, graphHeight = 199;
+            int graphHeight = 199;
             // The loop starts one pixel left of 0 % so the first drawn column already joins a
             // previous point.
             for (xPixel = -1; xPixel <= OcvCoeffGraphWidth;xPixel++) {
-                a_SOC = 0 + 1.0 * xPixel * 100 / graphWidth;
+                a_SOC = 0 + 1.0 * xPixel * 100 / OcvCoeffGraphWidth;
                 coeff = OcvCoeffAtSOC(a_SOC, coeffSlope, coeffFull, cornerSOC);
                 // plot either dot or line for the relative resistance value
                 coeff = Math.Min(6000, Math.Max(-400, coeff)); // -400 ... 6000
